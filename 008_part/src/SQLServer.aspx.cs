@@ -1,0 +1,441 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using Newtonsoft.Json;
+
+public partial class SQLServer : System.Web.UI.Page
+{
+    FunciotnClass FunciotnClassObj = new FunciotnClass();
+    clsResponse ObjResponse = new clsResponse();
+    
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        String RecordedCustomer_Id, test, SAN_Filename;
+        string CallBack_Time = "";
+      
+        string Pid = "2";
+        string Group_Id = "1";
+
+        bool Should_Import_Duplicates = true;
+
+        bool ISUPDATE = false;
+
+        try
+        {
+
+            if (Request.QueryString["PhoneNo"] == null || Request.QueryString["PhoneNo"] == "")
+            {
+                ObjResponse.response = "PhoneNo Required";
+                ObjResponse.response_code = "102";
+                ObjResponse.rejectColumn = "PhoneNo";
+                ObjResponse.Phone_No = "";
+            }
+              else if (IsMobileNo(Request.QueryString["PhoneNo"]) == false)
+                {
+                    ObjResponse.response = "Phone_No is invalid";
+                    ObjResponse.response_code = "103";
+                    ObjResponse.rejectColumn = "PhoneNo";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (Request.QueryString["Name"] == null || Request.QueryString["Name"].ToString() == "")
+                {
+                    ObjResponse.response = "Name Required";
+                    ObjResponse.response_code = "104";
+                    ObjResponse.rejectColumn = "Name";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (CheckSpecialCharacter(Request.QueryString["Name"]) == false)
+                {
+                  
+                    
+                    ObjResponse.response = "Name contains special character";
+                    ObjResponse.response_code = "105";
+                    ObjResponse.rejectColumn = "Name";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (Request.QueryString["Email"] != null && Request.QueryString["Email"] != "" && FunciotnClassObj.isEmail(Request.QueryString["Email"]) == false)
+                {
+                    ObjResponse.response = "Vaild email required";
+                    ObjResponse.response_code = "106";
+                    ObjResponse.rejectColumn = "Email";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (Request.QueryString["Priority"] == null || Request.QueryString["Priority"] == "")
+                {
+                    ObjResponse.response = "Priority Required";
+                    ObjResponse.response_code = "110";
+                    ObjResponse.rejectColumn = "Priority";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) <= 0)
+                {
+                    ObjResponse.response = "Priority should be numeric";
+                    ObjResponse.response_code = "111";
+                    ObjResponse.rejectColumn = "Priority";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) < 0 || FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) > 20)
+                {
+                    ObjResponse.response = "Priority should be 1 to 20";
+                    ObjResponse.response_code = "112";
+                    ObjResponse.rejectColumn = "Priority";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (Request.QueryString["Referred_Phone_No"] != null && Request.QueryString["Referred_Phone_No"] != "" && FunciotnClassObj.IsMobileNo(Request.QueryString["Referred_Phone_No"]) == false)
+                {
+                    ObjResponse.response = "Referred_Phone_No is invalid";
+                    ObjResponse.response_code = "113";
+                    ObjResponse.rejectColumn = "Referred_Phone_No";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (Request.QueryString["Region"] == null || Request.QueryString["Region"] == "")
+                {
+                    ObjResponse.response = "Region Required";
+                    ObjResponse.response_code = "114";
+                    ObjResponse.rejectColumn = "Region";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (CheckSpecialCharacter(Request.QueryString["Region"]) == false)
+                {
+                    ObjResponse.response = "Region contains special character";
+                    ObjResponse.response_code = "115";
+                    ObjResponse.rejectColumn = "Region";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (Request.QueryString["Groups"] == null || Request.QueryString["Groups"] == "")
+                {
+                    ObjResponse.response = "Groups Required";
+                    ObjResponse.response_code = "116";
+                    ObjResponse.rejectColumn = "Groups";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+                else if (CheckSpecialCharacter(Request.QueryString["Groups"]) == false)
+                {
+                    ObjResponse.response = "Groups contains special character";
+                    ObjResponse.response_code = "117";
+                    ObjResponse.rejectColumn = "Groups";
+                    ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                }
+               
+              
+                else
+                {
+                    String Alternatenumber = "";
+                    if (Request.QueryString["Alternatenumber"] != null && Request.QueryString["Alternatenumber"] != "" && IsMobileNo(Request.QueryString["Alternatenumber"]) == false)
+                    {
+                        Alternatenumber = "";
+                    }
+                    else
+                    {
+                        Alternatenumber = Request.QueryString["Alternatenumber"];
+                    }
+                    if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Phone_No='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                   
+                    {
+                        if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "' AND Phone_No !='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                        {
+                            ObjResponse.response = "phone no already exists in database against alternate no";
+                            ObjResponse.response_code = "118";
+                            ObjResponse.rejectColumn = "PhoneNo";
+                            ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                            Should_Import_Duplicates = false;
+                        }
+                        else if(Alternatenumber != null && Alternatenumber != "")
+                        {
+
+                            if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Alternatenumber) + "'" + "AND Phone_No !='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                            {
+                                ISUPDATE = Should_Import_Duplicates = true;
+                            }
+                        }
+                    }
+                    else {
+                        if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                        {
+                            ObjResponse.response = "phone no already exists in database against alternate no";
+                            ObjResponse.response_code = "118";
+                            ObjResponse.rejectColumn = "PhoneNo";
+                            ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                            Should_Import_Duplicates = false;
+                        }
+                        else
+                        {
+
+                            if (Alternatenumber != null && Alternatenumber != "")
+                            {
+                                if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Alternatenumber) + "'") > 0)
+                                {
+                                    ISUPDATE = Should_Import_Duplicates = true;
+                                }
+                                else
+                                {
+                                    if (Request.QueryString["Alternatenumber"] != null && Alternatenumber != "")
+                                    {
+                                        if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Phone_No='" + SqlLiteral(Alternatenumber) + "'") > 0)
+                                        {
+                                            ISUPDATE = Should_Import_Duplicates = true;
+                                        }
+                                    }
+                                }
+
+                            }
+                        }
+                    }
+                    if (Should_Import_Duplicates)
+                    {
+
+                        RecordedCustomer_Id = SqlLiteral(Request.QueryString["PhoneNo"].ToString());
+                        
+                        test = "1";
+                        SAN_Filename = "External Interface";
+                        string name="External Interface";
+
+                        Boolean insertORupdate = true;
+                        string field = "";
+                        string value = "";
+                       
+                        
+                        field = "Phone_No";
+                        value = RecordedCustomer_Id;
+
+                        string strFileName = DateTime.Now.ToString("yyyyddMM") + Group_Id + ".ei";
+
+                        String Procedure_string = " IF((SELECT Count(File_Id) FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "') > 0) BEGIN    UPDATE File_" + Pid + "_Master SET Updated_On = GETDATE(),Mark_for_Deletion = 0 WHERE File_Name = '" + strFileName + "'   SELECT File_Id FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "'  END  ELSE    BEGIN     INSERT INTO File_" + Pid + "_Master(File_Name,Inserted_On,IsActive,Mark_For_Deletion) VALUES('" + strFileName + "',GETDATE(),1,0)    SELECT Scope_Identity()   END";
+                        test = FunciotnClassObj.ExecuteScalarString(Procedure_string);
+                       
+                        string strQueryString = Server.UrlDecode(Request.Url.Query);      
+                        string[] URLArr = strQueryString.Substring(1).Split('&');
+                        string strUrlFormValue = Server.UrlDecode(Request.Form.ToString());
+                        string[] Form_Arr = strUrlFormValue.Split('&');
+                        
+                        string[] TrimStringPosition = new string[URLArr.Length + Form_Arr.Length];
+                        URLArr.CopyTo(TrimStringPosition, 0);
+                        Form_Arr.CopyTo(TrimStringPosition, URLArr.Length);
+
+                        int Is_Dncls = 0;
+                        DataTable dtDNDTbl = FunciotnClassObj.GetData("SELECT DND_Table_Name,DND_Phone_No_Field_Name FROM Company_Setup WHERE DND_Table_Name IS NOT NULL AND DND_Table_Name !='' AND DND_Phone_No_Field_Name IS NOT NULL AND DND_Phone_No_Field_Name != ''");
+
+                        if (dtDNDTbl.Rows.Count > 0 && FunciotnClassObj.ExecuteScalar("SELECT 1 FROM Process WHERE Check_DNC = 1 AND pid = " + Pid) == 1)
+                        {
+                            if (FunciotnClassObj.ExecuteScalar("SELECT 1 FROM " + dtDNDTbl.Rows[0]["DND_Table_Name"].ToString() + " WHERE Opstype = 'A' AND " + dtDNDTbl.Rows[0]["DND_Phone_No_Field_Name"].ToString() + " = '" + RecordedCustomer_Id + "'") == 1)
+                            {
+                                Is_Dncls = 1;
+                            }
+
+                        }
+
+                        string masterInsertStatement = "DECLARE @Master_Id Int; IF NOT EXISTS(SELECT " + field + " FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "') " + (field == "Phone_No" ? " OR (SELECT Duplicate_No_In_Process FROM Process WHERE Pid = " + Pid + ") = 1" : "") + " BEGIN INSERT INTO Process_" + Pid + "_Master (Lead_source,SAN_InsertDate,SAN_FileName,Phone_No,SAN_DNC";
+                        String finals = ") VALUES('API',GETDATE(),'" + SAN_Filename + "','" + RecordedCustomer_Id + "'," + Is_Dncls + "";
+
+                        foreach (string TrimString in TrimStringPosition)
+                        {
+
+                            String[] cls = TrimString.Split('=');
+
+                            if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME")
+                            {
+                                if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
+                                {
+                                    if (ISUPDATE == false){
+                                        masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
+                                        finals += ",'" + SqlLiteral(Alternatenumber) + "'";
+                                    }
+                                    
+                                }
+                                else if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "email")
+                                {
+                                    masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
+                                    if (FunciotnClassObj.isEmail(Request.QueryString["Email"]))
+                                    {
+                                        finals += ",'" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                    }
+                                    else
+                                    {
+                                        finals += ",''";
+                                    }
+                                }
+                                else
+                                {
+                                    masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
+                                    finals += ",'" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                }
+                            }
+                        }
+
+                            masterInsertStatement = masterInsertStatement + finals + "); SELECT @Master_Id = SCOPE_IDENTITY(); END ";
+                            if (insertORupdate)
+                            {
+                                masterInsertStatement += " ELSE ";
+                                masterInsertStatement += "" + " BEGIN UPDATE Process_" + Pid + "_Master SET SAN_FileName = '" + SAN_Filename + "',SAN_InsertDate = GETDATE(),SAN_DNC = " + Is_Dncls + ",Phone_No='"+ RecordedCustomer_Id +"'";
+
+                                foreach (string TrimString in TrimStringPosition)
+                                {
+                                    String[] cls = TrimString.Split('=');
+
+                                    if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME")
+                                    {
+                                        if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
+                                        {
+                                            if (ISUPDATE == false)
+                                            {
+                                                masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + SqlLiteral(Alternatenumber) + "'";
+                                            }
+                                        }
+                                        else if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "email")
+                                        {
+                                            if (FunciotnClassObj.isEmail(Request.QueryString["Email"]))
+                                            {
+                                                masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                            }
+                                            else
+                                            {
+                                                masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = ''";
+                                            }
+                                        }
+                                        else
+                                        {
+                                            masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                        }
+                                    }
+                                }
+                                masterInsertStatement += " WHERE " + field + " = '" + value + "';";
+                                masterInsertStatement += " SELECT @Master_Id = Master_Id FROM Process_" + Pid + "_Master WHERE " + field + " = '" + value + "'; END";
+                            }
+                         
+                            masterInsertStatement +=
+                                " IF NOT EXISTS(SELECT Customer_Id FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id = @Master_Id AND Campaign_Id = " + Group_Id + ")" +
+                                "  INSERT INTO Campaign_" + Pid + "_Mapping (Campaign_Id,Customer_Id,Dialed,No_Of_Attempts,Do_Not_Call,Stop_Calling,File_Id,Call_Again_PhoneNo,Call_Again_Time,Call_Again_Type,Agent_Id,Map_To_Agent)" +
+                                "  Values(" + Group_Id + ",@Master_Id,0,0,0,0," + FunciotnClassObj.StringToInt(test) + "" +
+                                ((FunciotnClassObj.StringToInt(Convert.ToString(Request.QueryString["SetCallBack"]))) != 1 ? ",NULL,NULL,NULL" : ",'" + RecordedCustomer_Id + "'," + CallBack_Time + ",'" + name + "'") +
+                                (Request.QueryString["AgentName"] != null ? ",'" + Request.QueryString["AgentName"].Replace("'", "''") + "',1" : ",NULL,0") +
+                                ")";
+
+                            int Should_Import = FunciotnClassObj.ExecuteScalar("SELECT COUNT(*) FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "'");
+                            Int32 iInserted_Master_Id = FunciotnClassObj.ExecuteScalar(masterInsertStatement + " SELECT @Master_Id");
+
+                            if (FunciotnClassObj.ExecuteScalar("select 1 from process_" + Pid + "_master WHERE master_id='" + iInserted_Master_Id + "' and Lead_Status='Close'") > 0)
+                            {
+                            FunciotnClassObj.ExecuteCommand("UPDATE  process_" + Pid + "_master SET Lead_Status='Reopen' WHERE Master_id=" + iInserted_Master_Id);
+                             FunciotnClassObj.ExecuteCommand("UPDATE Campaign_" + Pid +  "_Mapping SET Call_again_time=DATEADD(MINUTE,15,GETDATE()),Dialed=0,Call_Again_Type='Reopen Callback' WHERE Customer_Id=" + iInserted_Master_Id);
+                             }
+                            if (FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) == 20)
+
+                            {
+                                String SRNO;                                
+                                SRNO= FunciotnClassObj.ExecuteScalarString("SELECT SrNo FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id=" + iInserted_Master_Id);
+                                FunciotnClassObj.ExecuteCommand("INSERT INTO PROCESS_" + Pid + "_LOG (Master_Id,SrNo,Phone_No,Start_Time,End_Time,CallStatus,SAN_Sub_Disposition) VALUES(" + iInserted_Master_Id + "," + SRNO + ",'"+ RecordedCustomer_Id +"',GETDATE(),GETDATE(),'Close','Closed on Request Rendaro')");
+                                FunciotnClassObj.ExecuteCommand("UPDATE Campaign_" + Pid + "_Mapping SET Dialed=1,Disposition='Close' WHERE Customer_Id=" + iInserted_Master_Id);
+                            }
+                            if (Should_Import > 0)
+                            {
+                                ObjResponse.response_code = "201";
+                            }
+                            else
+                            {
+                                ObjResponse.response_code = "200";
+                            }
+                            ObjResponse.response = "Success";
+                            ObjResponse.rejectColumn = "";
+                            ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+                    }
+                }
+
+        }
+        catch (Exception ex)
+        {
+            ObjResponse.response = "Failed"+ ex.Message; 
+            ObjResponse.response_code = "101";
+            ObjResponse.rejectColumn = "";
+            ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
+        }
+        finally
+        {
+            Response.Write(JsonConvert.SerializeObject(ObjResponse));
+
+            FunciotnClassObj.ExecuteCommand("INSERT INTO Rendaro_Api_Log(Phone_No,Request,response,rejectedColumn)VALUES('" + (Request.QueryString["PhoneNo"] ?? "").Replace("'", "''") + "','" + Server.UrlDecode(Request.Url.Query.ToString()).Replace("'", "") + "','" + JsonConvert.SerializeObject(ObjResponse).Replace("'", "") + "','" + ObjResponse.rejectColumn + "')");
+        }
+    }
+
+
+    public bool IsDate(string sDate)
+    {
+        if (sDate.Trim() == "")
+            return false;
+
+        if (sDate.IndexOf(' ') > 0)
+            sDate = sDate.Substring(0, sDate.IndexOf(' '));
+
+        string[] DateParts = sDate.Split('/');
+        if (DateParts.GetLength(0) != 3)
+            return false;
+
+        bool IsValid = true;
+        try
+        {
+            new DateTime(FunciotnClassObj.StringToInt(DateParts[2]), FunciotnClassObj.StringToInt(DateParts[0]), FunciotnClassObj.StringToInt(DateParts[1]));
+        }
+        catch
+        {
+            IsValid = false;
+        }
+        return IsValid;
+    }
+    public class clsResponse
+    {
+        public string response { get; set; }
+        public string response_code { get; set; }
+        public string rejectColumn { get; set; }
+        public string Phone_No { get; set; }
+
+ 
+    }
+
+    public bool IsMobileNo(string Value)
+    {
+        string CheckTxt = FunciotnClassObj.StringToDecimal(Value.Trim()).ToString();
+        if (!string.IsNullOrEmpty(CheckTxt))
+        {
+            // Length Check
+            if (CheckTxt.Length > 10 || CheckTxt.Length < 10)
+            {
+                return false;
+            }
+            else
+            {
+                if (CheckTxt.Substring(0, 1) == "9" || CheckTxt.Substring(0, 1) == "8" || CheckTxt.Substring(0, 1) == "7" || CheckTxt.Substring(0, 1) == "5" || CheckTxt.Substring(0, 1) == "6")
+                {
+
+                    return true;
+                    
+                }
+                else
+                {
+                    return false;
+                   
+                }
+            }
+        }
+        else
+        {
+            return false;
+        }
+    }
+
+    public bool CheckSpecialCharacter(string str)
+    {
+        System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"^[a-zA-Z0-9 ]*$");
+        return r.IsMatch(str);
+    }
+
+    private static string SqlLiteral(string value)
+    {
+        return value == null ? null : value.Replace("'", "''");
+    }
+}

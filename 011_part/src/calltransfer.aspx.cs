@@ -1,0 +1,123 @@
+using System;
+using System.Data;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using AMW_CG;
+using System.Data.SqlClient;
+using System.Web;
+using System.Data;
+using System.Data.SqlClient;
+using System.Web.Security;
+using System.Net.Mail;
+public partial class CallTransfer : MyDataPage
+{
+    DataTable dtProcessMaster_Act = new DataTable();
+    public DataTable dtSubDDLDetails = new DataTable();
+    public DataTable dtMailDetail = new DataTable();
+    string orderBy = " ORDER BY No_Of_Attempts,SrNo ";
+
+    public void GetFileName()
+    {
+        lblCampaignName.Text = FunctionClassObj.ExecuteScalarString("SELECT Campaign_Name FROM Campaign_Master WHERE Campaign_Id = " + FunctionClassObj.StringToInt(lblCampaignId.Text));
+
+        DataTable dtProces = FunctionClassObj.GetData("SELECT Process_Name,WaveFile_With_AgentName ,WaveFile_With_ProcessName,WaveFile_With_CampaignName FROM Process Where pid =" + Convert.ToString(Session["pid"]) + "");
+
+        sqlString = "SELECT TOP 1 * FROM Process_" + FunctionClassObj.StringToInt(lblprocessid.Text) + "_Master WHERE Master_Id = '" + Master_Id.Text.Replace("'", "''") + "'";
+        dtProcessMaster_Act = FunctionClassObj.GetData(sqlString);
+
+        if (dtProces.Rows.Count > 0)
+        {
+            if (Convert.ToBoolean(dtProces.Rows[0]["WaveFile_With_AgentName"]) == true)
+            {
+                lblUniqueId.Text += lblagentName.Text.Replace(" ", "-");
+                
+            }
+
+
+            if (Convert.ToBoolean(dtProces.Rows[0]["WaveFile_With_ProcessName"]) == true)
+            {
+                if (lblUniqueId.Text != "")
+                {
+                    lblUniqueId.Text += "-" + lblProcessName.Text.Replace(" ", "-");
+                }
+                else
+                {
+                    lblUniqueId.Text += lblProcessName.Text.Replace(" ", "-");
+                }
+            }
+
+            if (Convert.ToBoolean(dtProces.Rows[0]["WaveFile_With_CampaignName"]) == true)
+            {
+                if (lblUniqueId.Text != "")
+                {
+                    lblUniqueId.Text += "-" + lblCampaignName.Text.Replace(" ", "-");
+                }
+                else
+                {
+                    lblUniqueId.Text += lblCampaignName.Text.Replace(" ", "-");
+                }
+            }
+        }
+
+        DataTable dtProcessMaster_Field = FunctionClassObj.GetData("SELECT Field_Name FROM Process_Master WHERE Add_In_Wave_File=1 AND PID=" + Convert.ToString(Session["pid"]) + "");
+        for (int p = 0; dtProcessMaster_Field.Rows.Count > p; p++)
+        {
+            if (dtProcessMaster_Act.Rows[0][dtProcessMaster_Field.Rows[p]["Field_Name"].ToString()].ToString() != "")
+            {
+                if (lblUniqueId.Text != "")
+                {
+                    lblUniqueId.Text += "-" + dtProcessMaster_Act.Rows[0][dtProcessMaster_Field.Rows[p]["Field_Name"].ToString()].ToString().Replace(" ", "-");
+                }
+                else
+                {
+                    lblUniqueId.Text += dtProcessMaster_Act.Rows[0][dtProcessMaster_Field.Rows[p]["Field_Name"].ToString()].ToString().Replace(" ", "-");
+                }
+            }
+
+        }
+        lblUniqueId.Text = lblUniqueId.Text ?? "";
+
+       
+    }
+
+    protected void ddlSubDisposition_SelectedIndexChanged(object sender, EventArgs e)
+    {
+        ScriptManager.RegisterClientScriptBlock(this, GetType(), "subdisp", "ShowHide();", true);
+    }
+
+  protected void imgConf1_Click(object sender, EventArgs e)
+    {
+        string phn = FunctionClassObj.ExecuteScalarString("select top 1 Phone_No from Address_Book_Master JOIN Address_Book_Detail ON Address_Book_Master.Ad_Id= Address_Book_Detail.Ad_Id WHERE Contact_Pers='"+lblCampaignName.Text.Replace("'", "''")+ "' ORDER BY auto_e_no desc");
+        if (phn != "")
+        {
+            FunctionClassObj.ExecuteCommand("UPDATE Admin_Extention_Master SET pbx_command = 'CONF' WHERE Extention_No = '" + txtExtensionNo.Text.Replace("'", "''") + "'");
+        }
+    }
+  protected void btn_Dial1_Click(object sender, EventArgs e)
+    {
+        string phn = FunctionClassObj.ExecuteScalarString("select top 1 Phone_No from Address_Book_Master JOIN Address_Book_Detail ON Address_Book_Master.Ad_Id= Address_Book_Detail.Ad_Id WHERE Contact_Pers='"+lblCampaignName.Text.Replace("'", "''")+"' ORDER BY auto_e_no desc");
+        if (phn!="")
+             UpdateCRMState("Manual", phn, lblUniqueId.Text, FunctionClassObj.StringToInt(lblCampaignId.Text), "Out");
+    }
+
+
+ protected void imgConf2_Click(object sender, EventArgs e)
+ {
+        string phn = FunctionClassObj.ExecuteScalarString("select top 1 Phone_No from Address_Book_Master JOIN Address_Book_Detail ON Address_Book_Master.Ad_Id= Address_Book_Detail.Ad_Id WHERE Contact_Pers='"+ lblCampaignName.Text.Replace("'", "''") + "' ORDER BY auto_e_no asc");
+        if (phn != "")
+        {
+            FunctionClassObj.ExecuteCommand("UPDATE Admin_Extention_Master SET pbx_command = 'CONF' WHERE Extention_No = '" + txtExtensionNo.Text.Replace("'", "''") + "'");
+           }
+ }
+ protected void btn_Dial2_Click(object sender, EventArgs e)
+    {
+        string phn = FunctionClassObj.ExecuteScalarString("select top 1 Phone_No from Address_Book_Master JOIN Address_Book_Detail ON Address_Book_Master.Ad_Id= Address_Book_Detail.Ad_Id WHERE Contact_Pers='" + lblCampaignName.Text.Replace("'", "''")+ "' ORDER BY auto_e_no asc");
+        if (phn != "")
+             UpdateCRMState("Manual", phn, lblUniqueId.Text, FunctionClassObj.StringToInt(lblCampaignId.Text), "Out");
+    }
+
+}
