@@ -5,7 +5,7 @@ public partial class CallTransfer : MyDataPage, System.Web.SessionState.IRequire
         dtTemp = ((System.Data.DataTable)(this.ViewState["dtProcessLogSubTableData"]));
         // Copy the user's unsaved grid edits into the table first, otherwise rebinding would
         // discard them.
-        this.UpdateDtWithGridView1(this.gvSubTableComplaints, dtTemp);
+        this.UpdateDtWithGridView(this.gvSubTableComplaints, dtTemp);
         System.Data.DataRow dr = dtTemp.NewRow();
         // Repurposes the Edit command: a blank row is inserted at the clicked index, shifting that
         // row and those after it down by one, e.g. index 2 in a 5-row table gives 6 rows with the
@@ -19,7 +19,7 @@ public partial class CallTransfer : MyDataPage, System.Web.SessionState.IRequire
     
     protected void LinkButtonAddFieldComplaints_Click(object sender, System.EventArgs e) {
         dtTemp = ((System.Data.DataTable)(this.ViewState["dtProcessLogSubTableData"]));
-        this.UpdateDtWithGridView1(this.gvSubTableComplaints, dtTemp);
+        this.UpdateDtWithGridView(this.gvSubTableComplaints, dtTemp);
         System.Data.DataRow dr = dtTemp.NewRow();
         dtTemp.Rows.Add(dr);
         this.ViewState["dtProcessLogSubTableData"] = dtTemp;
@@ -32,7 +32,7 @@ public partial class CallTransfer : MyDataPage, System.Web.SessionState.IRequire
     /// </summary>
     protected void Main_Disposition_SelectedIndexChanged(object sender, System.EventArgs e) {
         dtTemp = ((System.Data.DataTable)(this.ViewState["dtProcessLogSubTableData"]));
-        this.UpdateDtWithGridView1(this.gvSubTableComplaints, dtTemp);
+        this.UpdateDtWithGridView(this.gvSubTableComplaints, dtTemp);
         this.ViewState["dtProcessLogSubTableData"] = dtTemp;
         this.gvSubTableComplaints.DataSource = dtTemp;
         this.gvSubTableComplaints.DataBind();

@@ -9,7 +9,7 @@ using System.Web.UI.WebControls;
 
 public partial class GarriVia : System.Web.UI.Page
 {
-    string URL = "http://crmwebservices.example/api/voucher/";
+    string URL = System.Configuration.ConfigurationManager.AppSettings["VoucherServiceURL"] ?? "http://crmwebservices.example/api/voucher/";
     /// <summary>
     /// Shared by ExecuteUrl and SearchCoupons as their result buffer; a new page instance is
     /// created per request, so it starts empty on each postback.

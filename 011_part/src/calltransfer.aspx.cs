@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
-using AMW_CG;
 using System.Data.SqlClient;
 using System.Web;
 using System.Data;
@@ -15,10 +14,6 @@ using System.Web.Security;
 using System.Net.Mail;
 public partial class CallTransfer : MyDataPage
 {
-    DataTable dtProcessMaster_Act = new DataTable();
-    public DataTable dtSubDDLDetails = new DataTable();
-    public DataTable dtMailDetail = new DataTable();
-    string orderBy = " ORDER BY No_Of_Attempts,SrNo ";
 
     public void GetFileName()
     {
