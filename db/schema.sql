@@ -53,6 +53,7 @@ END
 GO
 
 -- The preview-dialing lists of a process (# stands for the pid); @Filter holds its own AND ... and ORDER BY ...
+-- A search shows the columns of getNeedToCall too, as the grid keeps them
 CREATE PROCEDURE sp_PreviewDialing @Pid INT, @CampaignId INT, @AgentName NVARCHAR(100), @Mode NVARCHAR(50), @Filter NVARCHAR(MAX) = ''
 AS
 BEGIN
@@ -65,9 +66,9 @@ BEGIN
   IF @Mode = 'LatestView'
     SET @sql = 'SELECT TOP 10 Process_#_Log.SrNo, Process_#_Log.Master_Id, Process_#_Log.Phone_No, Name, CallStatus, Start_Time FROM Process_#_Log JOIN Process_#_Master ON Process_#_Master.Master_Id = Process_#_Log.Master_Id WHERE Agent_Name = @AgentName ORDER BY Log_Id DESC'
   IF @Mode = 'SearchData'
-    SET @sql = 'SELECT TOP 100 Campaign_#_Mapping.SrNo, Process_#_Master.Master_Id, Process_#_Master.Phone_No PhoneNo, Name, Region, City, Groups, Disposition, Branch_Name FROM Process_#_Master JOIN Campaign_#_Mapping ON Customer_Id = Process_#_Master.Master_Id' + @joins + ' WHERE Campaign_Id = @CampaignId '
+    SET @sql = 'SELECT TOP 100 Campaign_#_Mapping.SrNo, Process_#_Master.Master_Id, Process_#_Master.Phone_No PhoneNo, Name, Region, No_Of_Attempts, City, Groups, Disposition, Branch_Name FROM Process_#_Master JOIN Campaign_#_Mapping ON Customer_Id = Process_#_Master.Master_Id' + @joins + ' WHERE Campaign_Id = @CampaignId '
   IF @Mode = 'SearchMasterDataOnly'
-    SET @sql = 'SELECT TOP 100 NULL SrNo, Process_#_Master.Master_Id, Process_#_Master.Phone_No PhoneNo, Name, Region, City, Groups, Branch_Name FROM Process_#_Master' + @joins + ' WHERE 1 = 1 '
+    SET @sql = 'SELECT TOP 100 NULL SrNo, Process_#_Master.Master_Id, Process_#_Master.Phone_No PhoneNo, Name, Region, NULL No_Of_Attempts, City, Groups, NULL Disposition, Branch_Name FROM Process_#_Master' + @joins + ' WHERE 1 = 1 '
   SET @sql = REPLACE(@sql, '#', CONVERT(VARCHAR(10), @Pid)) + ' ' + @Filter
   EXEC sp_executesql @sql, N'@CampaignId INT, @AgentName NVARCHAR(100)', @CampaignId = @CampaignId, @AgentName = @AgentName
 END

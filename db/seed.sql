@@ -35,7 +35,7 @@ INSERT INTO Process_Log VALUES (2, 'Call_Remarks', 'Remarks', 'Text Box', 'Text'
 
 -- Customers of process 2, in campaign 1
 INSERT INTO Process_2_Master (Phone_No, Name, Email, Priority, Region, City, Groups, Language, Is_VIP, Registered_On, Branch_Id, Lead_source) VALUES ('9876500001', 'Ravi Kumar', 'ravi@example.com', 5, 'North', 'Delhi', 'Retail', 'Hindi', 0, '2026-11-02 10:00:00', 1, 'Seed')
-INSERT INTO Process_2_Master (Phone_No, Name, Email, Priority, Region, City, Groups, Language, Is_VIP, Registered_On, Branch_Id, Lead_source) VALUES ('9876500002', 'Meena Iyer', 'meena@example.com', 8, 'South', 'Chennai', 'Retail', 'Tamil', 1, '2026-11-20 10:00:00', 2, 'Seed')
+INSERT INTO Process_2_Master (Phone_No, Name, Email, Priority, Region, City, Groups, Language, Is_VIP, Registered_On, Branch_Id, Lead_source) VALUES ('9876500002', 'Meena Iyer', 'meena@example.com', 8, 'South', 'Chennai', 'Retail', 'Tamil', 0, '2026-11-20 10:00:00', 2, 'Seed')
 INSERT INTO Process_2_Master (Phone_No, Name, Email, Priority, Region, City, Groups, Language, Is_VIP, Registered_On, Branch_Id, Lead_source) VALUES ('9876500003', 'Arjun Singh', 'arjun@example.com', 2, 'North', 'Chandigarh', 'Corporate', 'English', 0, '2026-12-01 10:00:00', 1, 'Seed')
 INSERT INTO Campaign_2_Mapping (Campaign_Id, Customer_Id, Dialed, No_Of_Attempts, Do_Not_Call, Stop_Calling, File_Id, Map_To_Agent) VALUES (1, 1, 0, 0, 0, 0, 0, 0)
 INSERT INTO Campaign_2_Mapping (Campaign_Id, Customer_Id, Dialed, No_Of_Attempts, Do_Not_Call, Stop_Calling, File_Id, Map_To_Agent, Call_Again_Time, Call_Again_Type, Agent_Id) VALUES (1, 2, 0, 1, 0, 0, 0, 1, '2026-12-01 09:00:00', 'Callback', 'Asha')

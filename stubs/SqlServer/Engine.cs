@@ -534,6 +534,8 @@ class Engine
             if (bitAliases.Contains(names[i]) || d == "BIT") types[i] = "bit";
             else if (d == "DATETIME" || d == "DATE" || d == "SMALLDATETIME" || d == "DATETIME2") types[i] = "datetime";
             else if (d.Contains("CHAR") || d == "NTEXT") types[i] = "nvarchar";
+            else if ((d == "INT" || d == "SMALLINT" || d == "TINYINT" || d == "BIGINT") && values.All(v => v is long)) types[i] = d == "BIGINT" ? "bigint" : "int";
+            else if ((d == "DECIMAL" || d == "NUMERIC" || d == "FLOAT" || d == "MONEY") && values.All(v => v is long || v is double)) types[i] = "float";
             else if (values.All(v => v is long)) types[i] = values.Count == 0 ? "nvarchar" : values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) && d != "BIGINT" ? "int" : "bigint";
             else if (values.All(v => v is long || v is double)) types[i] = "float";
             else types[i] = "nvarchar";
