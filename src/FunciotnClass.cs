@@ -116,9 +116,9 @@ public class FunciotnClass
         return dv.ToTable();
     }
 
-    public void BindDropDown(ref DropDownList ddl, string sql)
+    public void BindDropDown(ref DropDownList ddl, string sql, params SqlParameter[] parameters)
     {
-        DataTable dt = GetData(sql);
+        DataTable dt = GetData(sql, parameters);
         ddl.Items.Clear();
         ddl.Items.Add(new ListItem("--Select--", ""));
         foreach (DataRow row in dt.Rows)

@@ -15,6 +15,33 @@ using System.Net.Mail;
 public partial class CallTransfer : MyDataPage
 {
 
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        if (!IsPostBack)
+        {
+            int pid = FunctionClassObj.StringToInt(Convert.ToString(Session["Pid"]));
+            lblagentName.Text = Convert.ToString(Session["Agent_Name"]);
+            txtExtensionNo.Text = Convert.ToString(Session["Extention_No"]);
+            lblprocessid.Text = pid.ToString();
+            lblProcessName.Text = FunctionClassObj.ExecuteScalarString("SELECT Process_Name FROM Process WHERE PID = @Pid", new SqlParameter("@Pid", pid));
+            lblCampaignId.Text = Request.QueryString["Campaign_Id"] ?? Convert.ToString(Session["CampaignId"]);
+            Master_Id.Text = Request.QueryString["MasterId"] ?? "0";
+            FunctionClassObj.BindDropDown(ref Main_Disposition, "SELECT Call_Status, Call_Status FROM CallStatus WHERE Pid = @Pid ORDER BY 1", new SqlParameter("@Pid", pid));
+
+            dtTemp = new DataTable();
+            dtTemp.Columns.Add("Complaint_Type");
+            dtTemp.Columns.Add("Complaint_Details");
+            ViewState["dtProcessLogSubTableData"] = dtTemp;
+            gvSubTableComplaints.DataSource = dtTemp;
+            gvSubTableComplaints.DataBind();
+
+            // The customer's earlier calls, shown by JalraBex/OldRecording.aspx
+            Session["OldRec"] = FunctionClassObj.GetData("SELECT Log_Id, Phone_No, Start_Time, End_Time, CallStatus, Agent_Name FROM Process_" + pid + "_Log WHERE Master_Id = @Master_Id ORDER BY Log_Id DESC",
+                new SqlParameter("@Master_Id", FunctionClassObj.StringToInt(Master_Id.Text)));
+            GetFileName();
+        }
+    }
+
     public void GetFileName()
     {
         lblCampaignName.Text = FunctionClassObj.ExecuteScalarString("SELECT Campaign_Name FROM Campaign_Master WHERE Campaign_Id = " + FunctionClassObj.StringToInt(lblCampaignId.Text));
@@ -59,7 +86,7 @@ public partial class CallTransfer : MyDataPage
         }
 
         DataTable dtProcessMaster_Field = FunctionClassObj.GetData("SELECT Field_Name FROM Process_Master WHERE Add_In_Wave_File=1 AND PID=" + Convert.ToString(Session["pid"]) + "");
-        for (int p = 0; dtProcessMaster_Field.Rows.Count > p; p++)
+        for (int p = 0; dtProcessMaster_Act.Rows.Count > 0 && dtProcessMaster_Field.Rows.Count > p; p++)
         {
             if (dtProcessMaster_Act.Rows[0][dtProcessMaster_Field.Rows[p]["Field_Name"].ToString()].ToString() != "")
             {

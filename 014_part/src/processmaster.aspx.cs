@@ -16,6 +16,22 @@ public partial class cp_ProcessCreation : MyDataPage, System.Web.SessionState.IR
     private DataTable dtSMS = new DataTable();
     private DataTable dtEmail = new DataTable();
 
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        if (!IsPostBack)
+        {
+            // The starting steps: one empty step, numbered 1
+            dtTemp = new DataTable();
+            dtTemp.Columns.Add("Order_No", typeof(int));
+            dtTemp.Columns.Add("Field_Name");
+            dtTemp.Columns.Add("Field_Description");
+            dtTemp.Rows.Add(1);
+            ViewState["Master_Table_Sub"] = dtTemp;
+            gvSubMaster.DataSource = dtTemp;
+            gvSubMaster.DataBind();
+        }
+    }
+
     protected void gvSubMaster_RowDeleting(object sender, GridViewDeleteEventArgs e)
     {
         dtTemp = (DataTable)ViewState["Master_Table_Sub"];
