@@ -9,6 +9,13 @@ public class Global : HttpApplication
     {
         SqlDependency.Start(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
     }
+
+    // Mono's ScriptModule takes every JSON post to a page for a page method call; only "page.aspx/Method" is one
+    protected void Application_BeginRequest(object sender, EventArgs e)
+    {
+        if (Request.PathInfo == "" && (Request.ContentType ?? "").StartsWith("application/json"))
+            Request.ContentType = "text/plain";
+    }
 }
 
 namespace ASP
