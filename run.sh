@@ -28,7 +28,7 @@ start_stack() {
     dotnet stubs/VoucherService/bin/Debug/net10.0/VoucherService.dll > "$LOGS/voucher.log" 2>&1 &
     PIDS="$PIDS $!"
     for i in $(seq 1 60); do (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.5; done
-    MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$ROOT/web/" /socket=tcp:127.0.0.1:9000 > "$LOGS/mono.log" 2>&1 &
+    fastcgi-mono-server4 /applications=/:"$ROOT/web/" /socket=tcp:127.0.0.1:9000 > "$LOGS/mono.log" 2>&1 &
     PIDS="$PIDS $!"
     nginx -e stderr -c "$ROOT/nginx.conf" -p "$ROOT/web/bin/nginx/" > "$LOGS/nginx.log" 2>&1 &
     PIDS="$PIDS $!"

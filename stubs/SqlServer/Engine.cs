@@ -66,8 +66,6 @@ class Engine
 
     public void RunBatch(string sql, TokenWriter w)
     {
-        if (Environment.GetEnvironmentVariable("SQLSERVER_TRACE") != null)
-            Console.WriteLine("BATCH: " + sql);
         lock (gate)
             Run(Parse(Tokenize(sql)), new Scope(), w, true);
     }
@@ -76,8 +74,6 @@ class Engine
     {
         lock (gate)
         {
-            if (Environment.GetEnvironmentVariable("SQLSERVER_TRACE") != null)
-                Console.WriteLine("RPC: " + name + " " + string.Join(", ", parameters.Select(p => p.Key + "=" + p.Value)));
             if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
             {
                 Scope scope = new Scope();

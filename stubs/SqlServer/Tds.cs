@@ -12,10 +12,9 @@ class Tds
         Engine engine = new Engine();
         foreach (string file in args)
             engine.RunScript(File.ReadAllText(file));
-        int port = int.Parse(Environment.GetEnvironmentVariable("SQLSERVER_PORT") ?? "1433");
-        TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 1433);
         listener.Start();
-        Console.WriteLine("SQL Server stand-in listening on 127.0.0.1:" + port);
+        Console.WriteLine("SQL Server stand-in listening on 127.0.0.1:1433");
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();

@@ -32,6 +32,10 @@ public class ApiTests
         Assert.Equal("External Interface", Db.Scalar("SELECT SAN_FileName FROM Process_2_Master WHERE Phone_No = @p0", phone));
         Assert.NotNull(Db.Scalar("SELECT File_Name FROM File_2_Master WHERE File_Id = @p0", mapping["File_Id"]));
         Assert.Equal(1, Db.Scalar("SELECT COUNT(*) FROM Rendaro_Api_Log WHERE Phone_No = @p0", phone));
+        Assert.Equal(false, Db.Scalar("SELECT SAN_DNC FROM Process_2_Master WHERE Phone_No = @p0", phone));
+
+        Push(Lead("9000000001"));
+        Assert.Equal(true, Db.Scalar("SELECT SAN_DNC FROM Process_2_Master WHERE Phone_No = '9000000001'"));
     }
 
     [Theory]

@@ -36,8 +36,9 @@ public class HubTests
     public void EverySecondTheSignedInAgentGetsTimeStateAndNotifications()
     {
         browser.Login("Asha", "1002");
-        Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = NULL, API_No = NULL, State = 'Ready', Admin_notification = 'Team meeting', notification_Sender = 'Admin' WHERE Extention_No = '1002'");
+        Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = NULL, API_No = NULL, State = 'Ready' WHERE Extention_No = '1002'");
         string id = Connect("1002");
+        Db.Exec("UPDATE Admin_Extention_Master SET Admin_notification = 'Team meeting', notification_Sender = 'Admin' WHERE Extention_No = '1002'");
         var calls = Poll(id, 2500);
         var times = calls.Where(c => (string)c["M"] == "receiveTime").ToList();
         Assert.True(times.Count >= 2);
