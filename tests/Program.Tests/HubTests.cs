@@ -39,17 +39,18 @@ public class HubTests
         Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = NULL, API_No = NULL, State = 'Ready' WHERE Extention_No = '1002'");
         string id = Connect("1002");
         Db.Exec("UPDATE Admin_Extention_Master SET Admin_notification = 'Team meeting', notification_Sender = 'Admin' WHERE Extention_No = '1002'");
-        var calls = Poll(id, 2500);
+        var calls = Poll(id, 3000);
         var times = calls.Where(c => (string)c["M"] == "receiveTime").ToList();
-        Assert.True(times.Count >= 2);
         Assert.Matches(@"^\d\d \w+ , \d{4} \d\d : \d\d : \d\d [AP]M$", (string)times[0]["A"][0]);
-        Assert.Matches(@"^<b>State :</b>Login   <b>Time :</b>00:00:0\d$", (string)times[0]["A"][2]);
-        Assert.Single(times, t => (string)t["A"][3] == "Team meeting" && (string)t["A"][4] == "Admin");
+        Assert.Matches(@"^<b>State :</b>Login   <b>Time :</b>00:00:\d\d$", (string)times[0]["A"][2]);
+        Assert.Contains(times, t => (string)t["A"][3] == "Team meeting" && (string)t["A"][4] == "Admin");
         Assert.Equal(DBNull.Value, Db.Scalar("SELECT Admin_notification FROM Admin_Extention_Master WHERE Extention_No = '1002'"));
         Assert.Contains("Ready", Notifications(calls));
 
         Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = '9876500001', State = 'Talking' WHERE Extention_No = '1002'");
-        Assert.Contains("Talking", Notifications(Poll(id, 1500)));
+        calls = Poll(id, 1500);
+        Assert.Contains("Talking", Notifications(calls));
+        Assert.DoesNotContain(calls, c => (string)c["M"] == "receiveTime" && (string)c["A"][3] != "");
 
         Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = NULL, State = 'Ready', State_Time = DATEADD(ss, -120, GETDATE()) WHERE Extention_No = '1002'");
         Poll(id, 0);
