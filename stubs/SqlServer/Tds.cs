@@ -64,7 +64,7 @@ class Tds
                                 RunRpc(engine, message, pos, w);
                             w.Done(type == 0x01 ? (byte)0xFD : (byte)0xFE, 0, 0);
                         }
-                        catch (SqlError e)
+                        catch (Exception e) when (e is not IOException)
                         {
                             w.Error(e.Message);
                             w.Done(type == 0x01 ? (byte)0xFD : (byte)0xFE, 0x02, 0);
