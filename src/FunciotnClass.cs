@@ -118,24 +118,23 @@ public class FunciotnClass
 
     public void BindDropDown(ref DropDownList ddl, string sql, params SqlParameter[] parameters)
     {
-        DataTable dt = GetData(sql, parameters);
-        ddl.Items.Clear();
-        ddl.Items.Add(new ListItem("--Select--", ""));
-        foreach (DataRow row in dt.Rows)
-        {
-            ddl.Items.Add(new ListItem(row[1].ToString(), row[0].ToString()));
-        }
+        BindList(ddl, GetData(sql, parameters));
     }
 
     public void BindListBox(ref ListBox lst, string sql)
     {
-        DataTable dt = GetData(sql);
-        lst.Items.Clear();
-        lst.Items.Add(new ListItem("--Select--", ""));
+        BindList(lst, GetData(sql));
         lst.Items[0].Selected = true;
+    }
+
+    // Value from the first column, text from the second, behind a "--Select--" first item
+    void BindList(ListControl list, DataTable dt)
+    {
+        list.Items.Clear();
+        list.Items.Add(new ListItem("--Select--", ""));
         foreach (DataRow row in dt.Rows)
         {
-            lst.Items.Add(new ListItem(row[1].ToString(), row[0].ToString()));
+            list.Items.Add(new ListItem(row[1].ToString(), row[0].ToString()));
         }
     }
 
