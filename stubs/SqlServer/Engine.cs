@@ -11,7 +11,6 @@ class Tok
     public string T;   // text as written (strings: their value)
     public char K;     // w word, v variable, s string, n number, q quoted name, p punctuation
     public string U { get { return T.ToUpperInvariant(); } }
-    public override string ToString() { return T; }
 }
 
 abstract class Stmt { }
