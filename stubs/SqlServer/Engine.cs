@@ -33,6 +33,10 @@ class Engine
     readonly Dictionary<string, Proc> procs = new Dictionary<string, Proc>(StringComparer.OrdinalIgnoreCase);
     readonly HashSet<string> brokerObjects = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     readonly HashSet<string> bitColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    // Service Broker for SqlDependency: the queue of each service, the messages on each queue, the queries subscribed to changes
+    readonly Dictionary<string, string> serviceQueues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, Queue<object[]>> queues = new Dictionary<string, Queue<object[]>>(StringComparer.OrdinalIgnoreCase);
+    readonly List<(string Id, string Service, List<string> Tables)> subscriptions = new();
     static readonly HashSet<string> StatementWords = new HashSet<string> { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "CREATE", "RETURN", "WAITFOR", "PRINT", "DROP", "ALTER", "TRUNCATE", "COMMIT", "ROLLBACK", "GRANT" };
 
     public Engine()
@@ -280,7 +284,9 @@ class Engine
                 else Query(t, scope, w);
                 break;
             case "INSERT": case "UPDATE": case "DELETE":
-                w.Done(w.InProc ? (byte)0xFF : (byte)0xFD, 0x11, NonQuery(Translate(t, 0, t.Count, null), scope));
+                int changed = NonQuery(Translate(t, 0, t.Count, null), scope);
+                if (changed > 0) Notify(t);
+                w.Done(w.InProc ? (byte)0xFF : (byte)0xFD, 0x11, changed);
                 break;
             case "CREATE":
                 if (t[1].U == "TABLE") CreateTable(t, scope);
@@ -288,6 +294,8 @@ class Engine
                 else
                 {
                     brokerObjects.Add(t[2].T.Trim('[', ']'));
+                    if (t[1].U == "SERVICE")
+                        serviceQueues[t[2].T.Trim('[', ']')] = t[t.FindIndex(k => k.U == "QUEUE") + 1].T.Trim('[', ']');
                     if (t[1].U == "SERVICE" || t[1].U == "QUEUE")
                         NonQuery("INSERT INTO sys." + (t[1].U == "SERVICE" ? "services" : "service_queues") + " VALUES ('" + t[2].T.Trim('[', ']').Replace("'", "''") + "')", scope);
                 }
@@ -299,7 +307,7 @@ class Engine
                 break;
             case "EXEC": case "EXECUTE": Exec(t.GetRange(1, t.Count - 1), scope, w); break;
             case "RETURN": throw new ReturnSignal();
-            case "WAITFOR": WaitFor(t, scope); break;
+            case "WAITFOR": WaitFor(t, scope, w); break;
             case "BEGIN":
                 if (t[1].U == "DIALOG") // a conversation of Service Broker: only its handle
                     Assign(scope, t.First(k => k.K == 'v').T, Guid.NewGuid().ToString());
@@ -448,14 +456,38 @@ class Engine
         catch (ReturnSignal) { }
     }
 
-    // The listener of SqlDependency waits on its queue: no message ever comes, so it waits out its timeout
-    void WaitFor(List<Tok> t, Scope scope)
+    // WAITFOR(RECEIVE TOP (1) ... FROM queue), TIMEOUT n: the listener of SqlDependency takes the next message, waiting for one up to n ms
+    void WaitFor(List<Tok> t, Scope scope, TokenWriter w)
     {
         int i = t.FindIndex(k => k.U == "TIMEOUT");
         long ms = i < 0 ? 0 : System.Convert.ToInt64(Eval(t.GetRange(i + 1, 1), scope, null));
-        Monitor.Exit(gate);
-        try { Thread.Sleep((int)Math.Min(ms, 60000)); }
-        finally { Monitor.Enter(gate); }
+        string queue = t[t.FindIndex(k => k.U == "FROM") + 1].T.Trim('[', ']');
+        int wait = (int)Math.Min(ms, 60000);
+        DateTime end = DateTime.Now.AddMilliseconds(wait);
+        Queue<object[]> messages;
+        for (int left = wait; !(queues.TryGetValue(queue, out messages) && messages.Count > 0) && left > 0; left = (int)(end - DateTime.Now).TotalMilliseconds)
+            Monitor.Wait(gate, left);
+        List<object[]> rows = messages != null && messages.Count > 0 ? new List<object[]> { messages.Dequeue() } : new List<object[]>();
+        w.ResultSet(new[] { "message_type_name", "conversation_handle", "message_body" }, new[] { "nvarchar", "guid", "xml" }, rows);
+        w.Done(w.InProc ? (byte)0xFF : (byte)0xFD, 0x11, rows.Count);
+    }
+
+    // Changing rows of a table ends the subscriptions that read it, each with a query notification on its service's queue
+    void Notify(List<Tok> t)
+    {
+        int i = t[1].U == "INTO" || t[1].U == "FROM" ? 2 : 1;
+        if ((t[i].U == "DBO" || t[i].U == "[DBO]") && t[i + 1].T == ".") i += 2;
+        string table = t[i].T.Trim('[', ']');
+        foreach (var s in subscriptions.Where(s => s.Tables.Contains(table, StringComparer.OrdinalIgnoreCase)).ToList())
+        {
+            subscriptions.Remove(s);
+            string queue = serviceQueues.TryGetValue(s.Service, out string q) ? q : s.Service;
+            if (!queues.ContainsKey(queue)) queues[queue] = new Queue<object[]>();
+            queues[queue].Enqueue(new object[] { "http://schemas.microsoft.com/SQL/Notifications/QueryNotification", Guid.NewGuid().ToString(),
+                "<qn:QueryNotification xmlns:qn=\"http://schemas.microsoft.com/SQL/Notifications/QueryNotification\" type=\"change\" source=\"data\" info=\"" + t[0].U.ToLowerInvariant()
+                + "\"><qn:Message>" + System.Security.SecurityElement.Escape(s.Id) + "</qn:Message></qn:QueryNotification>" });
+        }
+        Monitor.PulseAll(gate);
     }
 
     object Eval(List<Tok> expr, Scope scope, string translated)
@@ -518,6 +550,14 @@ class Engine
 
     void Query(List<Tok> t, Scope scope, TokenWriter w)
     {
+        if (w.NotifyId != null)
+        {
+            List<string> tables = new List<string>();
+            for (int i = 1; i < t.Count; i++)
+                if (t[i - 1].U == "FROM" || t[i - 1].U == "JOIN")
+                    tables.Add((t[i].U == "DBO" || t[i].U == "[DBO]") && i + 2 < t.Count ? t[i + 2].T.Trim('[', ']') : t[i].T.Trim('[', ']'));
+            subscriptions.Add((w.NotifyId, w.NotifyService, tables));
+        }
         HashSet<string> bitAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string[] names, declared;
         List<object[]> rows = Read(Translate(t, 0, t.Count, bitAliases), scope, out names, out declared);

@@ -56,6 +56,13 @@ class Tds
                     else if (type == 0x01 || type == 0x03)
                     {
                         int pos = BitConverter.ToInt32(message, 0); // ALL_HEADERS length
+                        for (int h = 4; h < pos; h += BitConverter.ToInt32(message, h))
+                            if (BitConverter.ToUInt16(message, h + 4) == 1) // query notification: notify id, then Service="...";...
+                            {
+                                TdsReader r = new TdsReader(message, h + 6);
+                                w.NotifyId = r.Unicode(r.UShort() / 2);
+                                w.NotifyService = System.Text.RegularExpressions.Regex.Match(r.Unicode(r.UShort() / 2), "service=\"?([^\";]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Value;
+                            }
                         try
                         {
                             if (type == 0x01)
@@ -309,6 +316,7 @@ class TokenWriter
 {
     readonly MemoryStream m = new MemoryStream();
     public bool InProc;
+    public string NotifyId, NotifyService; // the query notification that a request's queries subscribe to
 
     public byte[] ToArray() { return m.ToArray(); }
     void B(int b) { m.WriteByte((byte)b); }
@@ -383,7 +391,7 @@ class TokenWriter
         m.Write(body);
     }
 
-    // COLMETADATA and ROW tokens for one result set; types: int, bigint, bit, float, datetime, guid, nvarchar
+    // COLMETADATA and ROW tokens for one result set; types: int, bigint, bit, float, datetime, guid, nvarchar, xml
     public void ResultSet(string[] names, string[] types, List<object[]> rows)
     {
         B(0x81);
@@ -426,6 +434,7 @@ class TokenWriter
             case "float": B(0x6D); B(8); break;
             case "datetime": B(0x6F); B(8); break;
             case "guid": B(0x24); B(16); break;
+            case "xml": B(0xF1); B(0); break;
             default: B(0xE7); U16(0xFFFF); m.Write(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
         }
     }

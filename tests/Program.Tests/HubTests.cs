@@ -80,7 +80,13 @@ public class HubTests
         string id = Connect("1002");
         Poll(id, 0);
         Call("send", "method=SendNot&connectionId=" + id, "[]");
-        var pushed = Poll(id, 0).Where(c => (string)c["M"] == "receiveTime" && ((JArray)c["A"]).Count == 2).Single();
-        Assert.Contains("08:30:00", (string)pushed["A"][1]);
+        JToken Pushed(JArray calls) => calls.Where(c => (string)c["M"] == "receiveTime" && ((JArray)c["A"]).Count == 2).SingleOrDefault();
+        Assert.Contains("08:30:00", (string)Pushed(Poll(id, 0))["A"][1]);
+
+        // Its SqlDependency pushes again when the table it reads changes, and only then
+        Db.Exec("UPDATE Campaign_Master SET Campaign_Name = Campaign_Name");
+        Assert.Null(Pushed(Poll(id, 1500)));
+        Db.Exec("UPDATE Admin_Extention_Master SET Last_Time = '2026-12-02 09:45:00' WHERE Extention_No = '1002'");
+        Assert.Contains("09:45:00", (string)Pushed(Poll(id, 1500))["A"][1]);
     }
 }
