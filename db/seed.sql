@@ -22,7 +22,7 @@ INSERT INTO Address_Book_Master VALUES (1, 'Sales Inbound')
 INSERT INTO Address_Book_Detail (Ad_Id, Phone_No) VALUES (1, '9810000001')
 INSERT INTO Address_Book_Detail (Ad_Id, Phone_No) VALUES (1, '9810000002')
 
--- Search fields of process 2
+-- Fields of process 2: the search fields, then the other fields a lead push may fill
 INSERT INTO Process_Master VALUES (2, 'Name', 'Name', 'Text Box', 'Text', 150, 1, 1, 1, 1, '', '', 0, '', 1, 1)
 INSERT INTO Process_Master VALUES (2, 'Region', 'Region', 'Combo Box', 'Text', 150, 2, 1, 1, 1, '', 'North,South', 0, 'City#', 0, 2)
 INSERT INTO Process_Master VALUES (2, 'City', 'City', 'Combo Box', 'Text', 150, 1, 1, 1, 1, '', 'North-Delhi,North-Chandigarh,South-Chennai,South-Bengaluru', 0, '', 0, 3)
@@ -31,6 +31,9 @@ INSERT INTO Process_Master VALUES (2, 'Language', 'Language', 'List Box', 'Text'
 INSERT INTO Process_Master VALUES (2, 'Priority', 'Priority', 'Text Box', 'Decimal', 50, 1, 1, 1, 1, '', '', 0, '', 0, 6)
 INSERT INTO Process_Master VALUES (2, 'Is_VIP', 'VIP', 'Check Box', 'Text', 50, 1, 1, 1, 1, '', '', 0, '', 0, 7)
 INSERT INTO Process_Master VALUES (2, 'Registered_On', 'Registered On', 'Date Time Picker', 'Date', 100, 1, 1, 1, 1, '', '', 0, '', 0, 8)
+INSERT INTO Process_Master VALUES (2, 'Email', 'Email', 'Text Box', 'Text', 150, 1, 1, 1, 0, '', '', 0, '', 0, 9)
+INSERT INTO Process_Master VALUES (2, 'Alternatenumber', 'Alternate Number', 'Text Box', 'Text', 150, 1, 1, 1, 0, '', '', 0, '', 0, 10)
+INSERT INTO Process_Master VALUES (2, 'Referred_Phone_No', 'Referred Phone No', 'Text Box', 'Text', 150, 1, 1, 1, 0, '', '', 0, '', 0, 11)
 INSERT INTO Process_Log VALUES (2, 'Call_Remarks', 'Remarks', 'Text Box', 'Text', 150, 1, 1, 1, '', '', 0, '', 1)
 
 -- Customers of process 2, in campaign 1

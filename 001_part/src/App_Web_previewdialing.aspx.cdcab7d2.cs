@@ -840,7 +840,8 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                     DropDownList1.Items[0].Value = "";
                 }
             }
-        } catch (Exception) {
+        } catch (Exception ex) {
+            DisplayError("Error : " + ex.Message);
         }
     }
     
@@ -1046,7 +1047,7 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
         dtTemp = FunctionClassObj.GetData("sp_PreviewDialing " + Session["Pid"].ToString() + "," + Session["Campaignid"].ToString() + ",'" + Session["Agent_Name"].ToString() + "','LatestView'");
         BoundField column;
         foreach (DataColumn dataColumn in dtTemp.Columns) {
-            if (dataColumn.ColumnName != "Phone_No" && dataColumn.ColumnName != "SrNo") {
+            if (dataColumn.ColumnName != "Phone_No" && dataColumn.ColumnName != "SrNo" && !dgvLatestViewed.Columns.OfType<BoundField>().Any(bf => bf.DataField == dataColumn.ColumnName)) {
                 column = new BoundField();
                 column.DataField = dataColumn.ColumnName;
                 column.HeaderText = dataColumn.ColumnName;
@@ -1104,9 +1105,9 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                     Session["Field_" + fieldName] = selectedValue;
                 }
             } else if (controlType == "List Box") {
-                string selectedText = ((ListBox)PlaceHolder1.FindControl("Search_" + fieldName)).SelectedItem.Text;
-                if (selectedText != "--Select--") {
-                    filter = filter + " AND " + fieldName + " = '" + selectedText + "'";
+                ListItem selectedItem = ((ListBox)PlaceHolder1.FindControl("Search_" + fieldName)).SelectedItem;
+                if (selectedItem != null && selectedItem.Text != "--Select--") {
+                    filter = filter + " AND " + fieldName + " = '" + selectedItem.Text + "'";
                 }
             } else if (controlType == "Radio Button") {
                 filter = filter + " AND " + fieldName + " = '" + ((RadioButtonList)PlaceHolder1.FindControl("Search_" + fieldName)).SelectedItem.Text + "'";
@@ -1145,9 +1146,9 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                     filter = filter + " AND " + fieldName + " = '" + selectedText + "'";
                 }
             } else if (controlType == "List Box") {
-                string selectedText = ((ListBox)PlaceHolder2.FindControl("Search_" + fieldName)).SelectedItem.Text;
-                if (selectedText != "--Select--") {
-                    filter = filter + " AND " + fieldName + " = '" + selectedText + "'";
+                ListItem selectedItem = ((ListBox)PlaceHolder2.FindControl("Search_" + fieldName)).SelectedItem;
+                if (selectedItem != null && selectedItem.Text != "--Select--") {
+                    filter = filter + " AND " + fieldName + " = '" + selectedItem.Text + "'";
                 }
             } else if (controlType == "Radio Button") {
                 filter = filter + " AND " + fieldName + " = '" + ((RadioButtonList)PlaceHolder2.FindControl("Search_" + fieldName)).SelectedItem.Text + "'";
@@ -1166,14 +1167,14 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
             filter = " AND Process_" + FunctionClassObj.StringToInt(Convert.ToString(Session["Pid"])) + "_Master.Phone_No = '" + ((TextBox)PlaceHolder1.FindControl("Search_Phone_No")).Text.Trim().Replace("'", "") + "'";
         }
         if (((TextBox)PlaceHolder1.FindControl("Search_Master_Id")).Text.Trim() != "") {
-            filter = " AND Process_" + FunctionClassObj.StringToInt(Convert.ToString(Session["Pid"])) + "_Master.Master_Id = '" + ((TextBox)PlaceHolder1.FindControl("Search_Master_Id")).Text.Trim().Replace("'", "") + "'";
+            filter = filter + " AND Process_" + FunctionClassObj.StringToInt(Convert.ToString(Session["Pid"])) + "_Master.Master_Id = '" + ((TextBox)PlaceHolder1.FindControl("Search_Master_Id")).Text.Trim().Replace("'", "") + "'";
         }
         if (!chkMasterDataOnly.Checked && ((DropDownList)PlaceHolder1.FindControl("Search_Disposition")).SelectedIndex > 0) {
-            filter = " AND Disposition = '" + ((DropDownList)PlaceHolder1.FindControl("Search_Disposition")).SelectedValue + "'";
+            filter = filter + " AND Disposition = '" + ((DropDownList)PlaceHolder1.FindControl("Search_Disposition")).SelectedValue + "'";
         }
         DropDownList branchList = (DropDownList)PlaceHolder1.FindControl("Search_Branch_Id");
         if (branchList != null && branchList.SelectedIndex > 0) {
-            filter = " AND Branch_Master.Branch_Id = '" + branchList.SelectedValue + "'";
+            filter = filter + " AND Branch_Master.Branch_Id = '" + branchList.SelectedValue + "'";
         }
         if (((DropDownList)PlaceHolder1.FindControl("Order_By")).SelectedIndex > 0) {
             orderBy = " ORDER BY " + ((DropDownList)PlaceHolder1.FindControl("Order_By")).SelectedValue + (((CheckBox)PlaceHolder1.FindControl("OrderByAscDsc")).Checked ? " DESC" : " ASC");
@@ -1216,13 +1217,13 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                     Session["Field_" + fieldName] = selectedValue;
                 }
             } else if (controlType == "List Box") {
-                string selectedText = ((ListBox)PlaceHolder1.FindControl("Search_" + fieldName)).SelectedItem.Text;
-                if (selectedText != "--Select--") {
-                    filter = filter + " AND " + fieldName + " = '" + selectedText + "'";
+                ListItem selectedItem = ((ListBox)PlaceHolder1.FindControl("Search_" + fieldName)).SelectedItem;
+                if (selectedItem != null && selectedItem.Text != "--Select--") {
+                    filter = filter + " AND " + fieldName + " = '" + selectedItem.Text + "'";
                 }
             } else if (controlType == "Radio Button") {
                 filter = filter + " AND " + fieldName + " = '" + ((RadioButtonList)PlaceHolder1.FindControl("Search_" + fieldName)).SelectedItem.Text + "'";
-            } else if (controlType == "Check Box") {
+            } else if (controlType == "Check Box" && ((CheckBox)PlaceHolder1.FindControl("Search_" + fieldName)).Checked) {
                 filter = filter + " AND " + fieldName + "='" + ((CheckBox)PlaceHolder1.FindControl("Search_" + fieldName)).Checked + "'";
             }
         }
@@ -1263,13 +1264,13 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                     filter = filter + " AND " + fieldName + " = '" + selectedText + "'";
                 }
             } else if (controlType == "List Box") {
-                string selectedText = ((ListBox)PlaceHolder2.FindControl("Search_" + fieldName)).SelectedItem.Text;
-                if (selectedText != "--Select--") {
-                    filter = filter + " AND " + fieldName + " = '" + selectedText + "'";
+                ListItem selectedItem = ((ListBox)PlaceHolder2.FindControl("Search_" + fieldName)).SelectedItem;
+                if (selectedItem != null && selectedItem.Text != "--Select--") {
+                    filter = filter + " AND " + fieldName + " = '" + selectedItem.Text + "'";
                 }
             } else if (controlType == "Radio Button") {
                 filter = filter + " AND " + fieldName + " = '" + ((RadioButtonList)PlaceHolder2.FindControl("Search_" + fieldName)).SelectedItem.Text + "'";
-            } else if (controlType == "Check Box") {
+            } else if (controlType == "Check Box" && ((CheckBox)PlaceHolder2.FindControl("Search_" + fieldName)).Checked) {
                 filter = filter + " AND " + fieldName + "='" + ((CheckBox)PlaceHolder2.FindControl("Search_" + fieldName)).Checked + "'";
             }
         }
@@ -1365,14 +1366,14 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                 if (didSettings.Rows.Count > 0 && didSettings.Rows[0]["isCustomizeURL"].ToString() != "True" && !string.IsNullOrEmpty(didSettings.Rows[0]["DID_Customize_URL"].ToString())) {
                     url = didSettings.Rows[0]["DID_Customize_URL"].ToString().Replace("##Agent_Name##", HttpContext.Current.Session["Agent_Name"].ToString()).Replace("##Phone_No##", callerId.Trim());
                 }
-                if (string.IsNullOrEmpty(extension.Rows[0]["Client_Id"].ToString())) {
+                if (string.IsNullOrEmpty(url) && string.IsNullOrEmpty(extension.Rows[0]["Client_Id"].ToString())) {
                     if (functions.StringToInt(extension.Rows[0]["SrNo"].ToString()) == 0
                         && functions.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + HttpContext.Current.Session["pid"].ToString() + "_Master WHERE Phone_No = '" + functions.StringToPhoneNo(callerId) + "'") > 1) {
                         url = "CallTransferIntermediate.aspx?Ofrom=Preview&callmode=incomingcall&Caller_Id=" + functions.EncryptString(functions.StringToPhoneNo(callerId.Trim()));
                     } else {
                         url = "CallTransfer.aspx?Ofrom=Preview&callmode=incomingcall&Caller_Id=" + functions.EncryptString(functions.StringToPhoneNo(callerId)) + "&Campaign_Id=" + campaignId + "&SrNo=" + functions.StringToInt(extension.Rows[0]["SrNo"].ToString()) + "&MasterId=" + masterId.Trim();
                     }
-                } else {
+                } else if (string.IsNullOrEmpty(url)) {
                     url = "CallTransfer.aspx?Ofrom=Preview&callmode=incomingcall&Caller_Id=" + functions.EncryptString(functions.StringToPhoneNo(callerId)) + "&Campaign_Id=" + campaignId + "&SrNo=" + functions.StringToInt(extension.Rows[0]["SrNo"].ToString()) + "&ClientId=" + extension.Rows[0]["Client_Id"].ToString() + "&MasterId=" + masterId.Trim();
                 }
             }

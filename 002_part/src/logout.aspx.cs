@@ -26,8 +26,8 @@ public partial class LogOut : System.Web.UI.Page
             MyDataPage mydatapage = new MyDataPage();
             mydatapage.UpdateCRMState("Logout");
             // Read before the session is cleared because the telephony call below needs the name;
-            // throws if the session has already expired, which skips straight to the redirect.
-            string Agent_Name = Session["Agent_Name"].ToString();
+            // empty if the session has already expired.
+            string Agent_Name = Convert.ToString(Session["Agent_Name"]);
             Session["Agent_Name"] = null;
             fc.ExecuteCommand("UPDATE Admin_Extention_Master SET crm_unique_id_ext=NULL,Agent_Name = NULL,Campaign_Id = NULL,Caller_Id = NULL,Called_No = NULL,Log_In_Time = NULL,Break_Name = NULL WHERE Extention_No ='" + Convert.ToString(Session["Extention_No"]).Replace("'", "''") + "'");
 

@@ -203,7 +203,7 @@ public class ReadFromSql : Hub
                                         else
                                         {
                                             var x = string.Join(" ", FunctionClassObj.GetData("SELECT Campaign_Id FROM Extention_ACD WHERE Extention_No='" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'").AsEnumerable()
-                                               .Select(row => row["Campaign_Id"].ToString())
+                                               .Select(row => row["Campaign_Id"].ToString()).DefaultIfEmpty("")
                                                .Aggregate((s1, s2) => s1 + "," + s2));
                                             if (Convert.ToBoolean(dt.Rows[i]["NOCAllBAckONManual"].ToString()) == false && Convert.ToBoolean(dt.Rows[i]["Stop_Call_Back"].ToString()) == false && FunctionClassObj.StringToInt(dt.Rows[i]["Call_back_Interval_Time"].ToString()) < FunctionClassObj.StringToInt(dt.Rows[i]["sTime"].ToString()))
                                             {

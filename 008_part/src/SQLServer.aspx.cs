@@ -18,7 +18,7 @@ public partial class SQLServer : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         String RecordedCustomer_Id, test, SAN_Filename;
-        string CallBack_Time = "";
+        string CallBack_Time = "NULL";
       
         string Pid = "2";
         string Group_Id = "1";
@@ -188,6 +188,10 @@ public partial class SQLServer : System.Web.UI.Page
                             }
                         }
                     }
+                    if (IsDate(Request.QueryString["CallBackDateTime"] ?? ""))
+                    {
+                        CallBack_Time = "'" + SqlLiteral(Request.QueryString["CallBackDateTime"]) + "'";
+                    }
                     if (Should_Import_Duplicates)
                     {
 
@@ -210,15 +214,16 @@ public partial class SQLServer : System.Web.UI.Page
                         String Procedure_string = " IF((SELECT Count(File_Id) FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "') > 0) BEGIN    UPDATE File_" + Pid + "_Master SET Updated_On = GETDATE(),Mark_for_Deletion = 0 WHERE File_Name = '" + strFileName + "'   SELECT File_Id FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "'  END  ELSE    BEGIN     INSERT INTO File_" + Pid + "_Master(File_Name,Inserted_On,IsActive,Mark_For_Deletion) VALUES('" + strFileName + "',GETDATE(),1,0)    SELECT Scope_Identity()   END";
                         test = FunciotnClassObj.ExecuteScalarString(Procedure_string);
                        
-                        string strQueryString = Server.UrlDecode(Request.Url.Query);      
+                        string strQueryString = Request.Url.Query;
                         string[] URLArr = strQueryString.Substring(1).Split('&');
-                        string strUrlFormValue = Server.UrlDecode(Request.Form.ToString());
+                        string strUrlFormValue = Request.Form.ToString();
                         string[] Form_Arr = strUrlFormValue.Split('&');
                         
                         string[] TrimStringPosition = new string[URLArr.Length + Form_Arr.Length];
                         URLArr.CopyTo(TrimStringPosition, 0);
                         Form_Arr.CopyTo(TrimStringPosition, URLArr.Length);
 
+                        var Process_Fields = FunciotnClassObj.GetData("SELECT Field_Name FROM Process_Master WHERE PID = " + Pid).AsEnumerable().Select(row => row["Field_Name"].ToString().ToUpper()).ToList();
                         int Is_Dncls = 0;
                         DataTable dtDNDTbl = FunciotnClassObj.GetData("SELECT DND_Table_Name,DND_Phone_No_Field_Name FROM Company_Setup WHERE DND_Table_Name IS NOT NULL AND DND_Table_Name !='' AND DND_Phone_No_Field_Name IS NOT NULL AND DND_Phone_No_Field_Name != ''");
 
@@ -237,9 +242,9 @@ public partial class SQLServer : System.Web.UI.Page
                         foreach (string TrimString in TrimStringPosition)
                         {
 
-                            String[] cls = TrimString.Split('=');
+                            String[] cls = Array.ConvertAll(TrimString.Split('='), Server.UrlDecode);
 
-                            if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME")
+                            if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME" && Process_Fields.Contains(cls[0].ToString().ToUpper()))
                             {
                                 if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
                                 {
@@ -277,9 +282,9 @@ public partial class SQLServer : System.Web.UI.Page
 
                                 foreach (string TrimString in TrimStringPosition)
                                 {
-                                    String[] cls = TrimString.Split('=');
+                                    String[] cls = Array.ConvertAll(TrimString.Split('='), Server.UrlDecode);
 
-                                    if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME")
+                                    if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME" && Process_Fields.Contains(cls[0].ToString().ToUpper()))
                                     {
                                         if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
                                         {

@@ -175,8 +175,7 @@ public partial class GarriVia : System.Web.UI.Page
         }
         catch (System.Net.WebException e)
         {
-            // A WebException with no response (DNS failure, timeout) leaves Wresponse as it was,
-            // so the finally block sees the previous value or the empty string.
+            // A WebException with no response (DNS failure, timeout) gives its own message.
             if (e.Response != null)
             {
                 using (HttpWebResponse resp = (HttpWebResponse)e.Response)
@@ -186,6 +185,10 @@ public partial class GarriVia : System.Web.UI.Page
                         Wresponse = streamReader.ReadToEnd();
                     }
                 }
+            }
+            else
+            {
+                Wresponse = e.Message;
             }
         }
         catch (Exception ex)
@@ -250,6 +253,10 @@ public partial class GarriVia : System.Web.UI.Page
                         Wresponse = streamReader.ReadToEnd();
                     }
                 }
+            }
+            else
+            {
+                Wresponse = e.Message;
             }
         }
         catch (Exception ex)

@@ -53,6 +53,10 @@ public class AgentTests
         Assert.Equal(DBNull.Value, Db.Scalar("SELECT Agent_Name FROM Admin_Extention_Master WHERE Extention_No = '1002'"));
         browser.Get("PreviewDialing.aspx");
         Assert.Contains("/login.aspx?Status=Logout", browser.Url);
+
+        // Opened once the session has ended, it still signs out
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        Assert.Contains(http.GetAsync("http://127.0.0.1:8080/logout.aspx").Result.Headers.GetValues("Set-Cookie"), c => c.Contains("AUTH=;"));
     }
 
     [Fact]
@@ -85,7 +89,8 @@ public class AgentTests
     [Fact]
     public void SearchRefreshAndAutoRefreshFilterTheRecords()
     {
-        browser.Login("Asha", "1001");
+        int Headers(string page) => Regex.Matches(Grid(page, "dgvLatestViewed"), "<th").Count;
+        int columns = Headers(browser.Login("Asha", "1001"));
         Assert.Equal(new[] { "Ravi Kumar" }, Names(Search(("Search_Name", "ravi"))));
         Search(("Search_Name", "nobody"));
         Assert.Contains("No Records Found", browser.Page);
@@ -94,6 +99,7 @@ public class AgentTests
         Assert.DoesNotContain("\"enabled\":true", browser.Page);
         Assert.Contains("\"enabled\":true", browser.Click("PreviewDialing.aspx", "AutoRefresh", ("AutoRefresh", "on")));
         Assert.Equal(new[] { "Meena Iyer" }, Names(Grid(browser.Click("PreviewDialing.aspx", "Timer1", ("Search_Name", "meena"), ("Search_Phone_No", "")), "gvSearchResults")));
+        Assert.Equal(columns, Headers(browser.Page));
     }
 
     [Fact]
@@ -109,6 +115,8 @@ public class AgentTests
 
         Assert.Equal(new[] { "Vip Search" }, Names(Search(vip)));
         Assert.Empty(Names(Search(("Search_Is_VIP", "on"))));
+        Assert.Equal(new[] { "Vip Search" }, Names(Search(("Search_Groups", "Corporate"), ("Search_Name", "Vip"))));
+        Assert.Empty(Names(Search(("Search_Phone_No", "9876500001"), ("Search_Branch_Id", "2"))));
         Assert.Equal(new[] { "Vip Search" }, Names(Search(vip.Append(("Search_Region", "South")).Append(("Search_Language", "English")).ToArray())));
         Assert.Empty(Names(Search(vip.Append(("Search_Language", "Hindi")).ToArray())));
         Assert.Equal(new[] { "Vip Search" }, Names(Search(vip.Append(("From_Search_Priority", "14")).Append(("To_Search_Priority", "16")).ToArray())));
@@ -121,6 +129,19 @@ public class AgentTests
         Assert.Equal(new[] { "Vip Search" }, Names(Search(vip.Append(("chkMasterDataOnly", "on")).ToArray())));
         Assert.Equal(new[] { "Meena Iyer", "Ravi Kumar" }, Names(Search(("Search_Name", "i"), ("Order_By", "Name"))));
         Assert.Equal(new[] { "Ravi Kumar", "Meena Iyer" }, Names(Search(("Search_Name", "i"), ("Order_By", "Name"), ("OrderByAscDsc", "on"))));
+
+        // A list box of fixed values has no "--Select--" item: left unselected, it filters nothing
+        try
+        {
+            Db.Exec("UPDATE Process_Master SET By_Other_DB = 0, Combo_Value = 'Hindi,English,Tamil' WHERE PID = 2 AND Field_Name = 'Language'");
+            browser.Login("Asha", "1001");
+            Assert.Equal(new[] { "Vip Search" }, Names(Search(vip)));
+            Assert.Empty(Names(Search(vip.Append(("Search_Language", "Hindi")).ToArray())));
+        }
+        finally
+        {
+            Db.Exec("UPDATE Process_Master SET By_Other_DB = 1, Combo_Value = @p0 WHERE PID = 2 AND Field_Name = 'Language'", "SELECT 'Hindi', 'Hindi' UNION ALL SELECT 'English', 'English' UNION ALL SELECT 'Tamil', 'Tamil'");
+        }
     }
 
     [Fact]
@@ -167,6 +188,24 @@ public class AgentTests
         Assert.StartsWith("CallTransferIntermediate.aspx?Ofrom=Preview&callmode=incomingcall&Caller_Id=", Ask());
         Db.Exec("UPDATE Admin_Extention_Master SET SrNo = 7 WHERE Extention_No = '1002'");
         Assert.Contains("&SrNo=7&", Ask());
-        Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = NULL, SrNo = NULL WHERE Extention_No = '1002'");
+
+        // The campaign's own address, and the DID's over it
+        Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = '9876500001', SrNo = NULL WHERE Extention_No = '1002'");
+        try
+        {
+            Db.Exec("UPDATE Campaign_Master SET Custom_URL = 'Custom.aspx?Agent=##Agent_Name##', Open_Customize_URL_Only = 1 WHERE Campaign_Id = 1");
+            Assert.Equal("Custom.aspx?Agent=Asha&callmode=incomingcall&Ofrom=Preview&Campaign_Id=1&SrNo=0&DidNo=&MasterId=1&ExtNo=1002", Ask());
+            Db.Exec("INSERT INTO Script_Master VALUES (9, 0)");
+            Db.Exec("INSERT INTO DID_Master VALUES ('4000', 9, 'Did.aspx?Phone=##Phone_No##')");
+            Db.Exec("UPDATE Admin_Extention_Master SET DID_No = '4000' WHERE Extention_No = '1002'");
+            Assert.Equal("Did.aspx?Phone=9876500001", Ask());
+        }
+        finally
+        {
+            Db.Exec("UPDATE Campaign_Master SET Custom_URL = NULL, Open_Customize_URL_Only = 0 WHERE Campaign_Id = 1");
+            Db.Exec("DELETE FROM DID_Master WHERE DID_No = '4000'");
+            Db.Exec("DELETE FROM Script_Master WHERE Script_Id = 9");
+        }
+        Db.Exec("UPDATE Admin_Extention_Master SET Caller_Id = NULL, SrNo = NULL, DID_No = NULL WHERE Extention_No = '1002'");
     }
 }

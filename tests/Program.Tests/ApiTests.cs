@@ -36,6 +36,16 @@ public class ApiTests
 
         Push(Lead("9000000001"));
         Assert.Equal(true, Db.Scalar("SELECT SAN_DNC FROM Process_2_Master WHERE Phone_No = '9000000001'"));
+
+        // A value may hold an encoded & or =; a name that is no field of the process is left out
+        phone = Db.NewPhone();
+        Assert.Equal("200", (string)Push(Lead(phone, "&City=Delhi%26NCR%3D1&Lead_Status=Close"))["response_code"]);
+        Assert.Equal("Delhi&NCR=1|", string.Join("|", Db.Rows("SELECT City, Lead_Status FROM Process_2_Master WHERE Phone_No = @p0", phone).Rows[0].ItemArray));
+
+        // A callback sets the time it asks for
+        phone = Db.NewPhone();
+        Assert.Equal("200", (string)Push(Lead(phone, "&SetCallBack=1&CallBackDateTime=12/20/2026 10:30"))["response_code"]);
+        Assert.Equal(phone + "|2026-12-20 10:30", string.Join("|", Db.Rows("SELECT Call_Again_PhoneNo, Call_Again_Time FROM Campaign_2_Mapping JOIN Process_2_Master ON Master_Id = Customer_Id WHERE Phone_No = @p0", phone).Rows[0].ItemArray.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm") : v)));
     }
 
     [Theory]

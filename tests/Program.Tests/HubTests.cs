@@ -66,6 +66,12 @@ public class HubTests
         Assert.StartsWith("-00:01:0", (string)calls.First(c => (string)c["M"] == "receiveTime")["A"][1]);
         Db.Exec("UPDATE Admin_Extention_Master SET CRM_State = 'Ready', Break_Id = NULL WHERE Extention_No = '1002'");
 
+        // An extension on no ACD campaign still gets its state
+        Db.Exec("DELETE FROM Extention_ACD WHERE Extention_No = '1002'");
+        Poll(id, 1100);
+        Assert.Contains("Ready", Notifications(Poll(id, 1500)));
+        Db.Exec("INSERT INTO Extention_ACD VALUES ('1002', 1)");
+
         // Once it stops polling, the connection is taken as gone after five seconds and gets nothing more
         calls = Poll(id, 8000);
         var last = calls.Where(c => (string)c["M"] == "receiveTime").Max(c => DateTime.ParseExact((string)c["A"][0], "dd MMMM , yyyy hh : mm : ss tt", System.Globalization.CultureInfo.InvariantCulture));
