@@ -8,7 +8,7 @@ public partial class AuthIdsResponse : System.Web.UI.Page
     
 {
  
-   FunciotnClass FunctionClassObj = new FunciotnClass();
+   FunctionClass FunctionClassObj = new FunctionClass();
    string PID = "4"; 
    public class reqClass
     {

@@ -7,7 +7,7 @@ using System.Web.UI.WebControls;
 
 public class MyDataPage : System.Web.UI.Page
 {
-    public FunciotnClass FunctionClassObj = new FunciotnClass();
+    public FunctionClass FunctionClassObj = new FunctionClass();
     public DataTable dtTemp = new DataTable();
     public string sqlString = "";
 

@@ -1331,7 +1331,7 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
     
     [System.Web.Services.WebMethod]
     public static string GetIncomingUrl(string Pstate) {
-        FunciotnClass functions = new FunciotnClass();
+        FunctionClass functions = new FunctionClass();
         MyDataPage dataPage = new MyDataPage();
         string url = "";
         DataTable extension = functions.GetData("SELECT Caller_Id,API_NO,State,CRM_State,SrNo,ISNULL(Client_Id,'') Client_Id,ACD_Code_Ext,did_no,Unique_Id FROM Admin_Extention_Master WHERE (Caller_Id IS NOT NULL OR (API_NO !='' OR API_NO IS NOT NULL )) AND Extention_No = '" + HttpContext.Current.Session["Extention_No"].ToString() + "'");

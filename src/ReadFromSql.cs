@@ -21,7 +21,7 @@ public class ReadFromSql : Hub
 {
     System.Timers.Timer _timer;
 
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
 
     // Here Connection Id is saved in DataBase For every login User
 
@@ -161,7 +161,7 @@ public class ReadFromSql : Hub
     {
         try
         {
-            FunciotnClass FunctionClassObj = new FunciotnClass();
+            FunctionClass FunctionClassObj = new FunctionClass();
             DataTable dt = FunctionClassObj.GetData("select notification_Sender,Admin_notification,Agent_Name,Extention_No,Process.PID,State,CRM_State,Connection_Id,State_time,Caller_Id,API_No,'<b>State :</b>' + CRM_State + '   <b>Time :</b>' + CONVERT(varchar(8), DATEADD(SS, DATEDIFF(SS, State_time, GETDATE()), 0), 114)  StateTime ,CASE WHEN(Break_Time * 60 - DateDiff(ss, State_Time, Getdate())) < 0  THEN '-' + CONVERT(varchar(8), DATEADD(SS, ( CASE WHEN(Break_Time * 60 - DateDiff(ss, State_Time, Getdate())) < 0 THEN(Break_Time * 60 - DateDiff(ss, State_Time, Getdate())) * -1 ELSE(Break_Time * 60 - DateDiff(ss, State_Time, Getdate())) END), 0), 114) ELSE CONVERT(varchar(8), DATEADD(SS, (Break_Time * 60 - DateDiff(ss, State_Time, Getdate())), 0), 114) END BREAKTime,Break_Time,  CASE WHEN Manual_On=1 THEN No_Callback_On_Manual ELSE Manual_On END NOCAllBAckONManual,Stop_Call_Back, CASE WHEN Call_back_Interval_Time>0 THEN Call_back_Interval_Time ELSE 60 END Call_back_Interval_Time, DATEDIFF(ss, State_Time, GETDATE()) STime from Admin_Extention_Master  JOIN Campaign_Master ON Campaign_Master.Campaign_Id=Admin_Extention_Master.Campaign_Id JOIN Process ON Process.pid = Campaign_Master.Process_Id LEFT JOIN Agent_Break_Master ON Admin_Extention_Master.Break_Id = Agent_Break_Master.Break_Id where Agent_Name is not null");
                     if (dt.Rows.Count > 0)
                     {

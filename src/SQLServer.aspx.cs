@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 
 public partial class SQLServer : System.Web.UI.Page
 {
-    FunciotnClass FunciotnClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     clsResponse ObjResponse = new clsResponse();
     
     protected void Page_Load(object sender, EventArgs e)
@@ -60,7 +60,7 @@ public partial class SQLServer : System.Web.UI.Page
                     ObjResponse.rejectColumn = "Name";
                     ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
                 }
-                else if (Request.QueryString["Email"] != null && Request.QueryString["Email"] != "" && FunciotnClassObj.isEmail(Request.QueryString["Email"]) == false)
+                else if (Request.QueryString["Email"] != null && Request.QueryString["Email"] != "" && FunctionClassObj.isEmail(Request.QueryString["Email"]) == false)
                 {
                     ObjResponse.response = "Vaild email required";
                     ObjResponse.response_code = "106";
@@ -74,21 +74,21 @@ public partial class SQLServer : System.Web.UI.Page
                     ObjResponse.rejectColumn = "Priority";
                     ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
                 }
-                else if (FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) <= 0)
+                else if (FunctionClassObj.StringToInt(Request.QueryString["Priority"]) <= 0)
                 {
                     ObjResponse.response = "Priority should be numeric";
                     ObjResponse.response_code = "111";
                     ObjResponse.rejectColumn = "Priority";
                     ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
                 }
-                else if (FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) < 0 || FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) > 20)
+                else if (FunctionClassObj.StringToInt(Request.QueryString["Priority"]) < 0 || FunctionClassObj.StringToInt(Request.QueryString["Priority"]) > 20)
                 {
                     ObjResponse.response = "Priority should be 1 to 20";
                     ObjResponse.response_code = "112";
                     ObjResponse.rejectColumn = "Priority";
                     ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
                 }
-                else if (Request.QueryString["Referred_Phone_No"] != null && Request.QueryString["Referred_Phone_No"] != "" && FunciotnClassObj.IsMobileNo(Request.QueryString["Referred_Phone_No"]) == false)
+                else if (Request.QueryString["Referred_Phone_No"] != null && Request.QueryString["Referred_Phone_No"] != "" && FunctionClassObj.IsMobileNo(Request.QueryString["Referred_Phone_No"]) == false)
                 {
                     ObjResponse.response = "Referred_Phone_No is invalid";
                     ObjResponse.response_code = "113";
@@ -136,10 +136,10 @@ public partial class SQLServer : System.Web.UI.Page
                     {
                         Alternatenumber = Request.QueryString["Alternatenumber"];
                     }
-                    if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Phone_No='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                    if (FunctionClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Phone_No='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
                    
                     {
-                        if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "' AND Phone_No !='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                        if (FunctionClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "' AND Phone_No !='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
                         {
                             ObjResponse.response = "phone no already exists in database against alternate no";
                             ObjResponse.response_code = "118";
@@ -150,14 +150,14 @@ public partial class SQLServer : System.Web.UI.Page
                         else if(Alternatenumber != null && Alternatenumber != "")
                         {
 
-                            if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Alternatenumber) + "'" + "AND Phone_No !='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                            if (FunctionClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Alternatenumber) + "'" + "AND Phone_No !='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
                             {
                                 ISUPDATE = Should_Import_Duplicates = true;
                             }
                         }
                     }
                     else {
-                        if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
+                        if (FunctionClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Request.QueryString["PhoneNo"]) + "'") > 0)
                         {
                             ObjResponse.response = "phone no already exists in database against alternate no";
                             ObjResponse.response_code = "118";
@@ -170,7 +170,7 @@ public partial class SQLServer : System.Web.UI.Page
 
                             if (Alternatenumber != null && Alternatenumber != "")
                             {
-                                if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Alternatenumber) + "'") > 0)
+                                if (FunctionClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Alternatenumber='" + SqlLiteral(Alternatenumber) + "'") > 0)
                                 {
                                     ISUPDATE = Should_Import_Duplicates = true;
                                 }
@@ -178,7 +178,7 @@ public partial class SQLServer : System.Web.UI.Page
                                 {
                                     if (Request.QueryString["Alternatenumber"] != null && Alternatenumber != "")
                                     {
-                                        if (FunciotnClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Phone_No='" + SqlLiteral(Alternatenumber) + "'") > 0)
+                                        if (FunctionClassObj.ExecuteScalar("SELECT COUNT(Master_Id) FROM Process_" + Pid + "_Master WHERE Phone_No='" + SqlLiteral(Alternatenumber) + "'") > 0)
                                         {
                                             ISUPDATE = Should_Import_Duplicates = true;
                                         }
@@ -212,7 +212,7 @@ public partial class SQLServer : System.Web.UI.Page
                         string strFileName = DateTime.Now.ToString("yyyyddMM") + Group_Id + ".ei";
 
                         String Procedure_string = " IF((SELECT Count(File_Id) FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "') > 0) BEGIN    UPDATE File_" + Pid + "_Master SET Updated_On = GETDATE(),Mark_for_Deletion = 0 WHERE File_Name = '" + strFileName + "'   SELECT File_Id FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "'  END  ELSE    BEGIN     INSERT INTO File_" + Pid + "_Master(File_Name,Inserted_On,IsActive,Mark_For_Deletion) VALUES('" + strFileName + "',GETDATE(),1,0)    SELECT Scope_Identity()   END";
-                        test = FunciotnClassObj.ExecuteScalarString(Procedure_string);
+                        test = FunctionClassObj.ExecuteScalarString(Procedure_string);
                        
                         string strQueryString = Request.Url.Query;
                         string[] URLArr = strQueryString.Substring(1).Split('&');
@@ -223,13 +223,13 @@ public partial class SQLServer : System.Web.UI.Page
                         URLArr.CopyTo(TrimStringPosition, 0);
                         Form_Arr.CopyTo(TrimStringPosition, URLArr.Length);
 
-                        var Process_Fields = FunciotnClassObj.GetData("SELECT Field_Name FROM Process_Master WHERE PID = " + Pid).AsEnumerable().Select(row => row["Field_Name"].ToString().ToUpper()).ToList();
+                        var Process_Fields = FunctionClassObj.GetData("SELECT Field_Name FROM Process_Master WHERE PID = " + Pid).AsEnumerable().Select(row => row["Field_Name"].ToString().ToUpper()).ToList();
                         int Is_Dncls = 0;
-                        DataTable dtDNDTbl = FunciotnClassObj.GetData("SELECT DND_Table_Name,DND_Phone_No_Field_Name FROM Company_Setup WHERE DND_Table_Name IS NOT NULL AND DND_Table_Name !='' AND DND_Phone_No_Field_Name IS NOT NULL AND DND_Phone_No_Field_Name != ''");
+                        DataTable dtDNDTbl = FunctionClassObj.GetData("SELECT DND_Table_Name,DND_Phone_No_Field_Name FROM Company_Setup WHERE DND_Table_Name IS NOT NULL AND DND_Table_Name !='' AND DND_Phone_No_Field_Name IS NOT NULL AND DND_Phone_No_Field_Name != ''");
 
-                        if (dtDNDTbl.Rows.Count > 0 && FunciotnClassObj.ExecuteScalar("SELECT 1 FROM Process WHERE Check_DNC = 1 AND pid = " + Pid) == 1)
+                        if (dtDNDTbl.Rows.Count > 0 && FunctionClassObj.ExecuteScalar("SELECT 1 FROM Process WHERE Check_DNC = 1 AND pid = " + Pid) == 1)
                         {
-                            if (FunciotnClassObj.ExecuteScalar("SELECT 1 FROM " + dtDNDTbl.Rows[0]["DND_Table_Name"].ToString() + " WHERE Opstype = 'A' AND " + dtDNDTbl.Rows[0]["DND_Phone_No_Field_Name"].ToString() + " = '" + RecordedCustomer_Id + "'") == 1)
+                            if (FunctionClassObj.ExecuteScalar("SELECT 1 FROM " + dtDNDTbl.Rows[0]["DND_Table_Name"].ToString() + " WHERE Opstype = 'A' AND " + dtDNDTbl.Rows[0]["DND_Phone_No_Field_Name"].ToString() + " = '" + RecordedCustomer_Id + "'") == 1)
                             {
                                 Is_Dncls = 1;
                             }
@@ -257,7 +257,7 @@ public partial class SQLServer : System.Web.UI.Page
                                 else if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "email")
                                 {
                                     masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
-                                    if (FunciotnClassObj.isEmail(Request.QueryString["Email"]))
+                                    if (FunctionClassObj.isEmail(Request.QueryString["Email"]))
                                     {
                                         finals += ",'" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
                                     }
@@ -295,7 +295,7 @@ public partial class SQLServer : System.Web.UI.Page
                                         }
                                         else if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "email")
                                         {
-                                            if (FunciotnClassObj.isEmail(Request.QueryString["Email"]))
+                                            if (FunctionClassObj.isEmail(Request.QueryString["Email"]))
                                             {
                                                 masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
                                             }
@@ -317,26 +317,26 @@ public partial class SQLServer : System.Web.UI.Page
                             masterInsertStatement +=
                                 " IF NOT EXISTS(SELECT Customer_Id FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id = @Master_Id AND Campaign_Id = " + Group_Id + ")" +
                                 "  INSERT INTO Campaign_" + Pid + "_Mapping (Campaign_Id,Customer_Id,Dialed,No_Of_Attempts,Do_Not_Call,Stop_Calling,File_Id,Call_Again_PhoneNo,Call_Again_Time,Call_Again_Type,Agent_Id,Map_To_Agent)" +
-                                "  Values(" + Group_Id + ",@Master_Id,0,0,0,0," + FunciotnClassObj.StringToInt(test) + "" +
-                                ((FunciotnClassObj.StringToInt(Convert.ToString(Request.QueryString["SetCallBack"]))) != 1 ? ",NULL,NULL,NULL" : ",'" + RecordedCustomer_Id + "'," + CallBack_Time + ",'" + name + "'") +
+                                "  Values(" + Group_Id + ",@Master_Id,0,0,0,0," + FunctionClassObj.StringToInt(test) + "" +
+                                ((FunctionClassObj.StringToInt(Convert.ToString(Request.QueryString["SetCallBack"]))) != 1 ? ",NULL,NULL,NULL" : ",'" + RecordedCustomer_Id + "'," + CallBack_Time + ",'" + name + "'") +
                                 (Request.QueryString["AgentName"] != null ? ",'" + Request.QueryString["AgentName"].Replace("'", "''") + "',1" : ",NULL,0") +
                                 ")";
 
-                            int Should_Import = FunciotnClassObj.ExecuteScalar("SELECT COUNT(*) FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "'");
-                            Int32 iInserted_Master_Id = FunciotnClassObj.ExecuteScalar(masterInsertStatement + " SELECT @Master_Id");
+                            int Should_Import = FunctionClassObj.ExecuteScalar("SELECT COUNT(*) FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "'");
+                            Int32 iInserted_Master_Id = FunctionClassObj.ExecuteScalar(masterInsertStatement + " SELECT @Master_Id");
 
-                            if (FunciotnClassObj.ExecuteScalar("select 1 from process_" + Pid + "_master WHERE master_id='" + iInserted_Master_Id + "' and Lead_Status='Close'") > 0)
+                            if (FunctionClassObj.ExecuteScalar("select 1 from process_" + Pid + "_master WHERE master_id='" + iInserted_Master_Id + "' and Lead_Status='Close'") > 0)
                             {
-                            FunciotnClassObj.ExecuteCommand("UPDATE  process_" + Pid + "_master SET Lead_Status='Reopen' WHERE Master_id=" + iInserted_Master_Id);
-                             FunciotnClassObj.ExecuteCommand("UPDATE Campaign_" + Pid +  "_Mapping SET Call_again_time=DATEADD(MINUTE,15,GETDATE()),Dialed=0,Call_Again_Type='Reopen Callback' WHERE Customer_Id=" + iInserted_Master_Id);
+                            FunctionClassObj.ExecuteCommand("UPDATE  process_" + Pid + "_master SET Lead_Status='Reopen' WHERE Master_id=" + iInserted_Master_Id);
+                             FunctionClassObj.ExecuteCommand("UPDATE Campaign_" + Pid +  "_Mapping SET Call_again_time=DATEADD(MINUTE,15,GETDATE()),Dialed=0,Call_Again_Type='Reopen Callback' WHERE Customer_Id=" + iInserted_Master_Id);
                              }
-                            if (FunciotnClassObj.StringToInt(Request.QueryString["Priority"]) == 20)
+                            if (FunctionClassObj.StringToInt(Request.QueryString["Priority"]) == 20)
 
                             {
                                 String SRNO;                                
-                                SRNO= FunciotnClassObj.ExecuteScalarString("SELECT SrNo FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id=" + iInserted_Master_Id);
-                                FunciotnClassObj.ExecuteCommand("INSERT INTO PROCESS_" + Pid + "_LOG (Master_Id,SrNo,Phone_No,Start_Time,End_Time,CallStatus,SAN_Sub_Disposition) VALUES(" + iInserted_Master_Id + "," + SRNO + ",'"+ RecordedCustomer_Id +"',GETDATE(),GETDATE(),'Close','Closed on Request Rendaro')");
-                                FunciotnClassObj.ExecuteCommand("UPDATE Campaign_" + Pid + "_Mapping SET Dialed=1,Disposition='Close' WHERE Customer_Id=" + iInserted_Master_Id);
+                                SRNO= FunctionClassObj.ExecuteScalarString("SELECT SrNo FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id=" + iInserted_Master_Id);
+                                FunctionClassObj.ExecuteCommand("INSERT INTO PROCESS_" + Pid + "_LOG (Master_Id,SrNo,Phone_No,Start_Time,End_Time,CallStatus,SAN_Sub_Disposition) VALUES(" + iInserted_Master_Id + "," + SRNO + ",'"+ RecordedCustomer_Id +"',GETDATE(),GETDATE(),'Close','Closed on Request Rendaro')");
+                                FunctionClassObj.ExecuteCommand("UPDATE Campaign_" + Pid + "_Mapping SET Dialed=1,Disposition='Close' WHERE Customer_Id=" + iInserted_Master_Id);
                             }
                             if (Should_Import > 0)
                             {
@@ -364,7 +364,7 @@ public partial class SQLServer : System.Web.UI.Page
         {
             Response.Write(JsonConvert.SerializeObject(ObjResponse));
 
-            FunciotnClassObj.ExecuteCommand("INSERT INTO Rendaro_Api_Log(Phone_No,Request,response,rejectedColumn)VALUES('" + (Request.QueryString["PhoneNo"] ?? "").Replace("'", "''") + "','" + Server.UrlDecode(Request.Url.Query.ToString()).Replace("'", "") + "','" + JsonConvert.SerializeObject(ObjResponse).Replace("'", "") + "','" + ObjResponse.rejectColumn + "')");
+            FunctionClassObj.ExecuteCommand("INSERT INTO Rendaro_Api_Log(Phone_No,Request,response,rejectedColumn)VALUES('" + (Request.QueryString["PhoneNo"] ?? "").Replace("'", "''") + "','" + Server.UrlDecode(Request.Url.Query.ToString()).Replace("'", "") + "','" + JsonConvert.SerializeObject(ObjResponse).Replace("'", "") + "','" + ObjResponse.rejectColumn + "')");
         }
     }
 
@@ -384,7 +384,7 @@ public partial class SQLServer : System.Web.UI.Page
         bool IsValid = true;
         try
         {
-            new DateTime(FunciotnClassObj.StringToInt(DateParts[2]), FunciotnClassObj.StringToInt(DateParts[0]), FunciotnClassObj.StringToInt(DateParts[1]));
+            new DateTime(FunctionClassObj.StringToInt(DateParts[2]), FunctionClassObj.StringToInt(DateParts[0]), FunctionClassObj.StringToInt(DateParts[1]));
         }
         catch
         {
@@ -404,7 +404,7 @@ public partial class SQLServer : System.Web.UI.Page
 
     public bool IsMobileNo(string Value)
     {
-        string CheckTxt = FunciotnClassObj.StringToDecimal(Value.Trim()).ToString();
+        string CheckTxt = FunctionClassObj.StringToDecimal(Value.Trim()).ToString();
         if (!string.IsNullOrEmpty(CheckTxt))
         {
             // Length Check

@@ -15,7 +15,7 @@ public partial class GarriVia : System.Web.UI.Page
     /// created per request, so it starts empty on each postback.
     /// </summary>
     string Wresponse = "";
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
 
     protected void Page_Load(object sender, EventArgs e)
     {

@@ -7,7 +7,7 @@ using System.Web.Profile;
 using Newtonsoft.Json;
 public partial class JalraBex_getIMStatus : System.Web.UI.Page
 {
-    FunciotnClass Fobj = new FunciotnClass();
+    FunctionClass Fobj = new FunctionClass();
     /// <summary>
     /// Profile id passed to the status procedure.
     /// </summary>

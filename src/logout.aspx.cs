@@ -22,7 +22,7 @@ public partial class LogOut : System.Web.UI.Page
     {
         try
         {
-            FunciotnClass fc = new FunciotnClass();
+            FunctionClass fc = new FunctionClass();
             MyDataPage mydatapage = new MyDataPage();
             mydatapage.UpdateCRMState("Logout");
             // Read before the session is cleared because the telephony call below needs the name;

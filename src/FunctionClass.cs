@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.UI.WebControls;
 
-public class FunciotnClass
+public class FunctionClass
 {
     string ConnectionString = ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString;
 
