@@ -17,7 +17,7 @@ public partial class SQLServer : System.Web.UI.Page
     
     protected void Page_Load(object sender, EventArgs e)
     {
-        String RecordedCustomer_Id, test, SAN_Filename;
+        String phoneNo, fileId, SAN_Filename;
         string CallBack_Time = "NULL";
       
         string Pid = "2";
@@ -44,7 +44,7 @@ public partial class SQLServer : System.Web.UI.Page
                     ObjResponse.rejectColumn = "PhoneNo";
                     ObjResponse.Phone_No = Request.QueryString["PhoneNo"];
                 }
-                else if (Request.QueryString["Name"] == null || Request.QueryString["Name"].ToString() == "")
+                else if (Request.QueryString["Name"] == null || Request.QueryString["Name"] == "")
                 {
                     ObjResponse.response = "Name Required";
                     ObjResponse.response_code = "104";
@@ -195,9 +195,9 @@ public partial class SQLServer : System.Web.UI.Page
                     if (Should_Import_Duplicates)
                     {
 
-                        RecordedCustomer_Id = SqlLiteral(Request.QueryString["PhoneNo"].ToString());
+                        phoneNo = SqlLiteral(Request.QueryString["PhoneNo"]);
                         
-                        test = "1";
+                        fileId = "1";
                         SAN_Filename = "External Interface";
                         string name="External Interface";
 
@@ -207,21 +207,21 @@ public partial class SQLServer : System.Web.UI.Page
                        
                         
                         field = "Phone_No";
-                        value = RecordedCustomer_Id;
+                        value = phoneNo;
 
                         string strFileName = DateTime.Now.ToString("yyyyddMM") + Group_Id + ".ei";
 
                         String Procedure_string = " IF((SELECT Count(File_Id) FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "') > 0) BEGIN    UPDATE File_" + Pid + "_Master SET Updated_On = GETDATE(),Mark_for_Deletion = 0 WHERE File_Name = '" + strFileName + "'   SELECT File_Id FROM File_" + Pid + "_Master WHERE File_Name = '" + strFileName + "'  END  ELSE    BEGIN     INSERT INTO File_" + Pid + "_Master(File_Name,Inserted_On,IsActive,Mark_For_Deletion) VALUES('" + strFileName + "',GETDATE(),1,0)    SELECT Scope_Identity()   END";
-                        test = FunctionClassObj.ExecuteScalarString(Procedure_string);
+                        fileId = FunctionClassObj.ExecuteScalarString(Procedure_string);
                        
                         string strQueryString = Request.Url.Query;
                         string[] URLArr = strQueryString.Substring(1).Split('&');
                         string strUrlFormValue = Request.Form.ToString();
                         string[] Form_Arr = strUrlFormValue.Split('&');
                         
-                        string[] TrimStringPosition = new string[URLArr.Length + Form_Arr.Length];
-                        URLArr.CopyTo(TrimStringPosition, 0);
-                        Form_Arr.CopyTo(TrimStringPosition, URLArr.Length);
+                        string[] parameters = new string[URLArr.Length + Form_Arr.Length];
+                        URLArr.CopyTo(parameters, 0);
+                        Form_Arr.CopyTo(parameters, URLArr.Length);
 
                         var Process_Fields = FunctionClassObj.GetData("SELECT Field_Name FROM Process_Master WHERE PID = " + Pid).AsEnumerable().Select(row => row["Field_Name"].ToString().ToUpper()).ToList();
                         int Is_Dncls = 0;
@@ -229,7 +229,7 @@ public partial class SQLServer : System.Web.UI.Page
 
                         if (dtDNDTbl.Rows.Count > 0 && FunctionClassObj.ExecuteScalar("SELECT 1 FROM Process WHERE Check_DNC = 1 AND pid = " + Pid) == 1)
                         {
-                            if (FunctionClassObj.ExecuteScalar("SELECT 1 FROM " + dtDNDTbl.Rows[0]["DND_Table_Name"].ToString() + " WHERE Opstype = 'A' AND " + dtDNDTbl.Rows[0]["DND_Phone_No_Field_Name"].ToString() + " = '" + RecordedCustomer_Id + "'") == 1)
+                            if (FunctionClassObj.ExecuteScalar("SELECT 1 FROM " + dtDNDTbl.Rows[0]["DND_Table_Name"].ToString() + " WHERE Opstype = 'A' AND " + dtDNDTbl.Rows[0]["DND_Phone_No_Field_Name"].ToString() + " = '" + phoneNo + "'") == 1)
                             {
                                 Is_Dncls = 1;
                             }
@@ -237,76 +237,76 @@ public partial class SQLServer : System.Web.UI.Page
                         }
 
                         string masterInsertStatement = "DECLARE @Master_Id Int; IF NOT EXISTS(SELECT " + field + " FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "') " + (field == "Phone_No" ? " OR (SELECT Duplicate_No_In_Process FROM Process WHERE Pid = " + Pid + ") = 1" : "") + " BEGIN INSERT INTO Process_" + Pid + "_Master (Lead_source,SAN_InsertDate,SAN_FileName,Phone_No,SAN_DNC";
-                        String finals = ") VALUES('API',GETDATE(),'" + SAN_Filename + "','" + RecordedCustomer_Id + "'," + Is_Dncls + "";
+                        String insertValues = ") VALUES('API',GETDATE(),'" + SAN_Filename + "','" + phoneNo + "'," + Is_Dncls;
 
-                        foreach (string TrimString in TrimStringPosition)
+                        foreach (string parameter in parameters)
                         {
 
-                            String[] cls = Array.ConvertAll(TrimString.Split('='), Server.UrlDecode);
+                            String[] pair = Array.ConvertAll(parameter.Split('='), Server.UrlDecode);
 
-                            if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME" && Process_Fields.Contains(cls[0].ToString().ToUpper()))
+                            if (pair.Length > 1 && pair[0].ToUpper() != "CALLBACKDATETIME" && pair[0].ToUpper() != "SRNO" && pair[0].ToUpper() != "MODULE" && pair[0].ToUpper() != "ACTION" && pair[0].ToUpper() != "USERNAME" && pair[0].ToUpper() != "PASSWORD" && pair[0].ToUpper() != "PHONENO" && pair[0].ToUpper() != "CAMPAIGN" && pair[0].ToUpper() != "PROCESS" && pair[0].ToUpper() != "SETCALLBACK" && pair[0].ToUpper() != "SENDAUTOSMS" && pair[0].ToUpper() != "SMSTEMPLATEID" && pair[0].ToUpper() != "ISFILEWISE" && pair[0].ToUpper() != "UPDATEMASTER" && pair[0].ToUpper() != "SANFILENAME" && pair[0].ToUpper() != "CALLAGAINTYPE" && pair[0].ToUpper() != "AGENTNAME" && Process_Fields.Contains(pair[0].ToUpper()))
                             {
-                                if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
+                                if (pair[0].Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
                                 {
                                     if (ISUPDATE == false){
-                                        masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
-                                        finals += ",'" + SqlLiteral(Alternatenumber) + "'";
+                                        masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
+                                        insertValues += ",'" + SqlLiteral(Alternatenumber) + "'";
                                     }
                                     
                                 }
-                                else if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "email")
+                                else if (pair[0].Replace(";", "").Replace("'", "").ToLower() == "email")
                                 {
-                                    masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
+                                    masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
                                     if (FunctionClassObj.isEmail(Request.QueryString["Email"]))
                                     {
-                                        finals += ",'" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                        insertValues += ",'" + pair[1].Replace(";", "").Replace("'", "") + "'";
                                     }
                                     else
                                     {
-                                        finals += ",''";
+                                        insertValues += ",''";
                                     }
                                 }
                                 else
                                 {
-                                    masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
-                                    finals += ",'" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                    masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "]";
+                                    insertValues += ",'" + pair[1].Replace(";", "").Replace("'", "") + "'";
                                 }
                             }
                         }
 
-                            masterInsertStatement = masterInsertStatement + finals + "); SELECT @Master_Id = SCOPE_IDENTITY(); END ";
+                            masterInsertStatement = masterInsertStatement + insertValues + "); SELECT @Master_Id = SCOPE_IDENTITY(); END ";
                             if (insertORupdate)
                             {
                                 masterInsertStatement += " ELSE ";
-                                masterInsertStatement += "" + " BEGIN UPDATE Process_" + Pid + "_Master SET SAN_FileName = '" + SAN_Filename + "',SAN_InsertDate = GETDATE(),SAN_DNC = " + Is_Dncls + ",Phone_No='"+ RecordedCustomer_Id +"'";
+                                masterInsertStatement += " BEGIN UPDATE Process_" + Pid + "_Master SET SAN_FileName = '" + SAN_Filename + "',SAN_InsertDate = GETDATE(),SAN_DNC = " + Is_Dncls + ",Phone_No='"+ phoneNo +"'";
 
-                                foreach (string TrimString in TrimStringPosition)
+                                foreach (string parameter in parameters)
                                 {
-                                    String[] cls = Array.ConvertAll(TrimString.Split('='), Server.UrlDecode);
+                                    String[] pair = Array.ConvertAll(parameter.Split('='), Server.UrlDecode);
 
-                                    if (cls.Length > 1 && cls[0].ToString().ToUpper() != "CALLBACKDATETIME" && cls[0].ToString().ToUpper() != "SRNO" && cls[0].ToString().ToUpper() != "MODULE" && cls[0].ToString().ToUpper() != "ACTION" && cls[0].ToString().ToUpper() != "USERNAME" && cls[0].ToString().ToUpper() != "PASSWORD" && cls[0].ToString().ToUpper() != "PHONENO" && cls[0].ToString().ToUpper() != "CAMPAIGN" && cls[0].ToString().ToUpper() != "PROCESS" && cls[0].ToString().ToUpper() != "SETCALLBACK" && cls[0].ToString().ToUpper() != "SENDAUTOSMS" && cls[0].ToString().ToUpper() != "SMSTEMPLATEID" && cls[0].ToString().ToUpper() != "ISFILEWISE" && cls[0].ToString().ToUpper() != "UPDATEMASTER" && cls[0].ToString().ToUpper() != "SANFILENAME" && cls[0].ToString().ToUpper() != "CALLAGAINTYPE" && cls[0].ToString().ToUpper() != "AGENTNAME" && Process_Fields.Contains(cls[0].ToString().ToUpper()))
+                                    if (pair.Length > 1 && pair[0].ToUpper() != "CALLBACKDATETIME" && pair[0].ToUpper() != "SRNO" && pair[0].ToUpper() != "MODULE" && pair[0].ToUpper() != "ACTION" && pair[0].ToUpper() != "USERNAME" && pair[0].ToUpper() != "PASSWORD" && pair[0].ToUpper() != "PHONENO" && pair[0].ToUpper() != "CAMPAIGN" && pair[0].ToUpper() != "PROCESS" && pair[0].ToUpper() != "SETCALLBACK" && pair[0].ToUpper() != "SENDAUTOSMS" && pair[0].ToUpper() != "SMSTEMPLATEID" && pair[0].ToUpper() != "ISFILEWISE" && pair[0].ToUpper() != "UPDATEMASTER" && pair[0].ToUpper() != "SANFILENAME" && pair[0].ToUpper() != "CALLAGAINTYPE" && pair[0].ToUpper() != "AGENTNAME" && Process_Fields.Contains(pair[0].ToUpper()))
                                     {
-                                        if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
+                                        if (pair[0].Replace(";", "").Replace("'", "").ToLower() == "alternatenumber")
                                         {
                                             if (ISUPDATE == false)
                                             {
-                                                masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + SqlLiteral(Alternatenumber) + "'";
+                                                masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + SqlLiteral(Alternatenumber) + "'";
                                             }
                                         }
-                                        else if (cls[0].ToString().Replace(";", "").Replace("'", "").ToLower() == "email")
+                                        else if (pair[0].Replace(";", "").Replace("'", "").ToLower() == "email")
                                         {
                                             if (FunctionClassObj.isEmail(Request.QueryString["Email"]))
                                             {
-                                                masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                                masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + pair[1].Replace(";", "").Replace("'", "") + "'";
                                             }
                                             else
                                             {
-                                                masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = ''";
+                                                masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = ''";
                                             }
                                         }
                                         else
                                         {
-                                            masterInsertStatement += ",[" + cls[0].ToString().Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + cls[1].ToString().Replace(";", "").Replace("'", "") + "'";
+                                            masterInsertStatement += ",[" + pair[0].Replace(";", "").Replace("'", "").Replace("]", "]]") + "] = '" + pair[1].Replace(";", "").Replace("'", "") + "'";
                                         }
                                     }
                                 }
@@ -317,12 +317,12 @@ public partial class SQLServer : System.Web.UI.Page
                             masterInsertStatement +=
                                 " IF NOT EXISTS(SELECT Customer_Id FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id = @Master_Id AND Campaign_Id = " + Group_Id + ")" +
                                 "  INSERT INTO Campaign_" + Pid + "_Mapping (Campaign_Id,Customer_Id,Dialed,No_Of_Attempts,Do_Not_Call,Stop_Calling,File_Id,Call_Again_PhoneNo,Call_Again_Time,Call_Again_Type,Agent_Id,Map_To_Agent)" +
-                                "  Values(" + Group_Id + ",@Master_Id,0,0,0,0," + FunctionClassObj.StringToInt(test) + "" +
-                                ((FunctionClassObj.StringToInt(Convert.ToString(Request.QueryString["SetCallBack"]))) != 1 ? ",NULL,NULL,NULL" : ",'" + RecordedCustomer_Id + "'," + CallBack_Time + ",'" + name + "'") +
+                                "  Values(" + Group_Id + ",@Master_Id,0,0,0,0," + FunctionClassObj.StringToInt(fileId) +
+                                (FunctionClassObj.StringToInt(Request.QueryString["SetCallBack"]) != 1 ? ",NULL,NULL,NULL" : ",'" + phoneNo + "'," + CallBack_Time + ",'" + name + "'") +
                                 (Request.QueryString["AgentName"] != null ? ",'" + Request.QueryString["AgentName"].Replace("'", "''") + "',1" : ",NULL,0") +
                                 ")";
 
-                            int Should_Import = FunctionClassObj.ExecuteScalar("SELECT COUNT(*) FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "'");
+                            int existingRecords = FunctionClassObj.ExecuteScalar("SELECT COUNT(*) FROM Process_" + Pid + "_Master WHERE " + field + "= '" + value + "'");
                             Int32 iInserted_Master_Id = FunctionClassObj.ExecuteScalar(masterInsertStatement + " SELECT @Master_Id");
 
                             if (FunctionClassObj.ExecuteScalar("select 1 from process_" + Pid + "_master WHERE master_id='" + iInserted_Master_Id + "' and Lead_Status='Close'") > 0)
@@ -335,10 +335,10 @@ public partial class SQLServer : System.Web.UI.Page
                             {
                                 String SRNO;                                
                                 SRNO= FunctionClassObj.ExecuteScalarString("SELECT SrNo FROM Campaign_" + Pid + "_Mapping WHERE Customer_Id=" + iInserted_Master_Id);
-                                FunctionClassObj.ExecuteCommand("INSERT INTO PROCESS_" + Pid + "_LOG (Master_Id,SrNo,Phone_No,Start_Time,End_Time,CallStatus,SAN_Sub_Disposition) VALUES(" + iInserted_Master_Id + "," + SRNO + ",'"+ RecordedCustomer_Id +"',GETDATE(),GETDATE(),'Close','Closed on Request Rendaro')");
+                                FunctionClassObj.ExecuteCommand("INSERT INTO PROCESS_" + Pid + "_LOG (Master_Id,SrNo,Phone_No,Start_Time,End_Time,CallStatus,SAN_Sub_Disposition) VALUES(" + iInserted_Master_Id + "," + SRNO + ",'"+ phoneNo +"',GETDATE(),GETDATE(),'Close','Closed on Request Rendaro')");
                                 FunctionClassObj.ExecuteCommand("UPDATE Campaign_" + Pid + "_Mapping SET Dialed=1,Disposition='Close' WHERE Customer_Id=" + iInserted_Master_Id);
                             }
-                            if (Should_Import > 0)
+                            if (existingRecords > 0)
                             {
                                 ObjResponse.response_code = "201";
                             }
@@ -364,7 +364,7 @@ public partial class SQLServer : System.Web.UI.Page
         {
             Response.Write(JsonConvert.SerializeObject(ObjResponse));
 
-            FunctionClassObj.ExecuteCommand("INSERT INTO Rendaro_Api_Log(Phone_No,Request,response,rejectedColumn)VALUES('" + (Request.QueryString["PhoneNo"] ?? "").Replace("'", "''") + "','" + Server.UrlDecode(Request.Url.Query.ToString()).Replace("'", "") + "','" + JsonConvert.SerializeObject(ObjResponse).Replace("'", "") + "','" + ObjResponse.rejectColumn + "')");
+            FunctionClassObj.ExecuteCommand("INSERT INTO Rendaro_Api_Log(Phone_No,Request,response,rejectedColumn)VALUES('" + (Request.QueryString["PhoneNo"] ?? "").Replace("'", "''") + "','" + Server.UrlDecode(Request.Url.Query).Replace("'", "") + "','" + JsonConvert.SerializeObject(ObjResponse).Replace("'", "") + "','" + ObjResponse.rejectColumn + "')");
         }
     }
 
