@@ -28,9 +28,9 @@ public class ReadFromSql : Hub
     [HubMethodName("sendNotifications")]
     public void SendNotifications(string UserId)
     {
-        string x = Context.ConnectionId;
+        string connectionId = Context.ConnectionId;
 
-        FunctionClassObj.ExecuteCommand("Update Admin_Extention_Master SET Connection_Id='" + SqlQuote(x.ToString()) + "' WHERE Extention_No='" + SqlQuote(UserId) + "'");
+        FunctionClassObj.ExecuteCommand("Update Admin_Extention_Master SET Connection_Id='" + SqlQuote(connectionId) + "' WHERE Extention_No='" + SqlQuote(UserId) + "'");
     }
 
 
@@ -100,36 +100,34 @@ public class ReadFromSql : Hub
 
     public static string DatatableToString(DataTable dt)
     {
-        string z = "";
+        string result = "";
         for (int i = 0; dt.Rows.Count > i; i++)
         {
             
             if (dt.Rows[i][0].ToString() != "" && dt.Rows[i][0].ToString().ToUpper() != "NULL")
             {
-                if (z == "")
+                if (result == "")
                 {
-                    z = dt.Rows[i][0].ToString();
+                    result = dt.Rows[i][0].ToString();
 
                 }
                 else
                 {
-                    z = z + "," + dt.Rows[i][0].ToString();
+                    result = result + "," + dt.Rows[i][0].ToString();
                 }
             }
         }
 
-        return z;
+        return result;
     }
 
     public override Task OnDisconnected(bool stopCalled)
     {
-        var x = Context.ConnectionId;
         return base.OnDisconnected(stopCalled);
     }
 
     public override Task OnConnected()
     {
-        var x = Context.ConnectionId;
         return base.OnConnected();
     }
 
@@ -150,14 +148,14 @@ public class ReadFromSql : Hub
     static ReadFromSql()
     {
         // Create a timer with a one second interval.
-        System.Timers.Timer aTimer = new System.Timers.Timer(1000);
+        System.Timers.Timer timer = new System.Timers.Timer(1000);
         // Hook up the Elapsed event for the timer. 
-        aTimer.Elapsed += ATimer_Elapsed;
-        aTimer.Interval = 1000;
-        aTimer.Enabled = true;
+        timer.Elapsed += Timer_Elapsed;
+        timer.Interval = 1000;
+        timer.Enabled = true;
     }
 
-    private static void ATimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+    private static void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
         try
         {
@@ -167,7 +165,7 @@ public class ReadFromSql : Hub
                     {
                         var context = GlobalHost.ConnectionManager.GetHubContext<ReadFromSql>();
 
-                        string Extention = "";
+                        string extensions = "";
                         // Sending Data to JS file From C#
                         for (int i = 0; dt.Rows.Count > i; i++)
                         {
@@ -184,13 +182,13 @@ public class ReadFromSql : Hub
                                         dt.Rows[i]["BREAKTime"].ToString(), dt.Rows[i]["StateTime"].ToString(), dt.Rows[i]["Admin_notification"].ToString(),dt.Rows[i]["notification_Sender"].ToString());
                                     if (dt.Rows[i]["Admin_notification"].ToString() != "")
                                     {
-                                        if (Extention == "")
+                                        if (extensions == "")
                                         {
-                                            Extention = Extention + "'" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'";
+                                            extensions = extensions + "'" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'";
                                         }
                                         else
                                         {
-                                            Extention = Extention + ",'" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'";
+                                            extensions = extensions + ",'" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'";
                                         }
                                     }
 
@@ -202,12 +200,12 @@ public class ReadFromSql : Hub
                                         }
                                         else
                                         {
-                                            var x = string.Join(" ", FunctionClassObj.GetData("SELECT Campaign_Id FROM Extention_ACD WHERE Extention_No='" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'").AsEnumerable()
+                                            string campaignIds = FunctionClassObj.GetData("SELECT Campaign_Id FROM Extention_ACD WHERE Extention_No='" + SqlQuote(dt.Rows[i]["Extention_No"].ToString()) + "'").AsEnumerable()
                                                .Select(row => row["Campaign_Id"].ToString()).DefaultIfEmpty("")
-                                               .Aggregate((s1, s2) => s1 + "," + s2));
+                                               .Aggregate((s1, s2) => s1 + "," + s2);
                                             if (Convert.ToBoolean(dt.Rows[i]["NOCAllBAckONManual"].ToString()) == false && Convert.ToBoolean(dt.Rows[i]["Stop_Call_Back"].ToString()) == false && FunctionClassObj.StringToInt(dt.Rows[i]["Call_back_Interval_Time"].ToString()) < FunctionClassObj.StringToInt(dt.Rows[i]["sTime"].ToString()))
                                             {
-                                                DataTable ticket = FunctionClassObj.GetData("getCallBack @ProcessId = '" + SqlQuote(Convert.ToString(dt.Rows[i]["PId"].ToString())) + "',@CampaignId = '" + SqlQuote(x) + "',@AgentName = '" + SqlQuote(dt.Rows[i]["Agent_Name"].ToString()) + "'");
+                                                DataTable ticket = FunctionClassObj.GetData("getCallBack @ProcessId = '" + SqlQuote(dt.Rows[i]["PId"].ToString()) + "',@CampaignId = '" + SqlQuote(campaignIds) + "',@AgentName = '" + SqlQuote(dt.Rows[i]["Agent_Name"].ToString()) + "'");
                                                 if (ticket.Rows.Count > 0)
                                                 {
                                                     context.Clients.Client(dt.Rows[i]["Connection_Id"].ToString()).RecieveNotification("CallBack");
@@ -233,9 +231,9 @@ public class ReadFromSql : Hub
                             }
                             }
                         }
-                        if (Extention != "")
+                        if (extensions != "")
                         {
-                            FunctionClassObj.ExecuteCommand("UPDATE ADMIN_EXTENTION_MASTER SET Admin_notification=NULL,notification_Sender=null WHERE Extention_No IN(" + Extention + ")");
+                            FunctionClassObj.ExecuteCommand("UPDATE ADMIN_EXTENTION_MASTER SET Admin_notification=NULL,notification_Sender=null WHERE Extention_No IN(" + extensions + ")");
                         }
                     }
             }
