@@ -29,7 +29,7 @@ public partial class AuthIdsResponse : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         List<resClass> AuthIdResponseList = new  List<resClass>();
-        resClass errResClasssObj = new resClass(); 
+        resClass errorResponse = new resClass(); 
 
         try
         {
@@ -42,12 +42,12 @@ public partial class AuthIdsResponse : System.Web.UI.Page
                 }
                 if (postedText != "")
                 {
-                    reqClass reqResponseObj = JsonConvert.DeserializeObject<reqClass>(postedText);
+                    reqClass authIdRequest = JsonConvert.DeserializeObject<reqClass>(postedText);
                     // Each id has its single quotes doubled and the ids are joined with "','", so
                     // together with the quotes around them in the query, ["A1","B'2"] becomes
                     // 'A1','B''2'. A null Authids list throws here and is reported through the
                     // catch.
-                    string Authids = String.Join("','",reqResponseObj.Authids.ConvertAll(SqlQuote));
+                    string Authids = String.Join("','",authIdRequest.Authids.ConvertAll(SqlQuote));
                     // The joined string is empty only for an empty list, so this skips the query
                     // when no ids were sent.
                     if (Authids != "")
@@ -60,10 +60,10 @@ public partial class AuthIdsResponse : System.Web.UI.Page
                             "  SELECT LEAP_AUTH_ID, MAX(LOG_ID) MAX_LOG_ID FROM Process_"+PID+"_Master LEFT JOIN Process_"+PID+"_Log ON Process_"+PID+"_Master.Master_Id = Process_"+PID+"_Log.Master_Id WHERE LEAP_AUTH_ID IN('" + Authids + "') GROUP BY LEAP_AUTH_ID )"+
                             " AS T1 LEFT JOIN PROCESS_"+PID+"_LOG ON T1.MAX_LOG_ID = Process_"+PID+"_Log.Log_Id  LEFT JOIN HangupCause_Master on HangupCause_Master.HangupCause_Code=Process_"+PID+"_Log.HangupCause_Code");
                         
-                        for (int i = 0; reqResponseObj.Authids.Count > i; i++)
+                        for (int i = 0; authIdRequest.Authids.Count > i; i++)
                         {
                             resClass resObj = new resClass();
-                            DataTable dtSelect = FunctionClassObj.FilterRecords(dt, "LEAP_AUTH_ID='" + SqlQuote(reqResponseObj.Authids[i]) + "'");
+                            DataTable dtSelect = FunctionClassObj.FilterRecords(dt, "LEAP_AUTH_ID='" + SqlQuote(authIdRequest.Authids[i]) + "'");
                             if (dtSelect.Rows.Count > 0)
                             {
                                 resObj.Authid = dtSelect.Rows[0]["LEAP_AUTH_ID"].ToString();
@@ -75,7 +75,7 @@ public partial class AuthIdsResponse : System.Web.UI.Page
                             }
                             else
                             {
-                                resObj.Authid = reqResponseObj.Authids[i];
+                                resObj.Authid = authIdRequest.Authids[i];
                                 resObj.Disposition = "NAN";
                                 resObj.CallTime = "NAN";
                                 resObj.MobileNo = "NAN";
@@ -91,13 +91,13 @@ public partial class AuthIdsResponse : System.Web.UI.Page
         {
             // Only the message is kept, and it is returned and logged as a Disposition with no
             // Authid.
-            errResClasssObj.Disposition = "Error :" + ex.Message;
+            errorResponse.Disposition = "Error :" + ex.Message;
         }
         finally
         {
             // The error entry is added only when no result rows were built, so a failure partway
             // through returns the partial list without the error.
-            if(AuthIdResponseList.Count == 0 && errResClasssObj.Disposition != null) { AuthIdResponseList.Add(errResClasssObj); }
+            if(AuthIdResponseList.Count == 0 && errorResponse.Disposition != null) { AuthIdResponseList.Add(errorResponse); }
             for (int i=0; AuthIdResponseList.Count > i; i++)
             {
                 // Quotes are stripped from the disposition rather than doubled, so the logged text
