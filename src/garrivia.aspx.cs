@@ -14,7 +14,7 @@ public partial class GarriVia : System.Web.UI.Page
     /// Shared by ExecuteUrl and SearchCoupons as their result buffer; a new page instance is
     /// created per request, so it starts empty on each postback.
     /// </summary>
-    string Wresponse = "";
+    string responseText = "";
     FunctionClass FunctionClassObj = new FunctionClass();
 
     protected void Page_Load(object sender, EventArgs e)
@@ -49,8 +49,8 @@ public partial class GarriVia : System.Web.UI.Page
             return;
         }
         
-        string Vresponse = ExecuteUrl("PostExtendExpiryVoucher", txtRemarks.Text, "", txtExpireDate.Text, VoucherNo);
-        Displaymsg(Vresponse);
+        string message = ExecuteUrl("PostExtendExpiryVoucher", txtRemarks.Text, "", txtExpireDate.Text, VoucherNo);
+        Displaymsg(message);
     }
     protected void btnPostInvalidVoucher_Click(object sender, EventArgs e)
     {
@@ -64,15 +64,15 @@ public partial class GarriVia : System.Web.UI.Page
             return;
         }
         
-        string Vresponse = ExecuteUrl("PostInvalidVoucher", txtRemarks.Text, "", "", VoucherNo);
-        Displaymsg(Vresponse);
+        string message = ExecuteUrl("PostInvalidVoucher", txtRemarks.Text, "", "", VoucherNo);
+        Displaymsg(message);
     }
 
     protected void btnPostResendVoucher_Click(object sender, EventArgs e)
     {
         Button btn = (Button)sender;
         TextBox txtRemarks = (TextBox)GridView1.Rows[Convert.ToInt32(btn.ToolTip)].FindControl("Remarks");
-        DropDownList Dlflag = (DropDownList)GridView1.Rows[Convert.ToInt32(btn.ToolTip)].FindControl("Compflag");
+        DropDownList ddlCompFlag = (DropDownList)GridView1.Rows[Convert.ToInt32(btn.ToolTip)].FindControl("Compflag");
         string VoucherNo = btn.CommandArgument;
         if (txtRemarks.Text == "")
         {
@@ -82,15 +82,15 @@ public partial class GarriVia : System.Web.UI.Page
         }
         // Index 0 is treated as the placeholder entry, so a real flag must be chosen from index 1
         // upward.
-        if (Dlflag.SelectedIndex <= 0)
+        if (ddlCompFlag.SelectedIndex <= 0)
         {
             Displaymsg("Comp flag required !!");
-            Dlflag.Focus();
+            ddlCompFlag.Focus();
             return;
         }
         
-        string Vresponse = ExecuteUrl("PostResendVoucher", txtRemarks.Text, Dlflag.SelectedValue, "", VoucherNo);
-        Displaymsg(Vresponse);
+        string message = ExecuteUrl("PostResendVoucher", txtRemarks.Text, ddlCompFlag.SelectedValue, "", VoucherNo);
+        Displaymsg(message);
     }
 
     public class VoucherDetail
@@ -168,7 +168,7 @@ public partial class GarriVia : System.Web.UI.Page
                 var httpResponse = (HttpWebResponse)httpRequest.GetResponse();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    Wresponse = streamReader.ReadToEnd();
+                    responseText = streamReader.ReadToEnd();
 
                 }
             }
@@ -182,18 +182,18 @@ public partial class GarriVia : System.Web.UI.Page
                 {
                     using (var streamReader = new StreamReader(resp.GetResponseStream()))
                     {
-                        Wresponse = streamReader.ReadToEnd();
+                        responseText = streamReader.ReadToEnd();
                     }
                 }
             }
             else
             {
-                Wresponse = e.Message;
+                responseText = e.Message;
             }
         }
         catch (Exception ex)
         {
-            Wresponse = ex.Message;
+            responseText = ex.Message;
         }
         finally
         {
@@ -201,17 +201,17 @@ public partial class GarriVia : System.Web.UI.Page
             // Message; any other text, including an exception message, is returned as is. A body
             // that contains either word but is not JSON of this shape throws here from the finally
             // block.
-            if (Wresponse.Contains("Success") || Wresponse.Contains("FAILED"))
+            if (responseText.Contains("Success") || responseText.Contains("FAILED"))
             {
-                var m_response = JsonConvert.DeserializeObject<clsmethodResponse>(Wresponse);
-                Wresponse = m_response.Message;
+                var methodResponse = JsonConvert.DeserializeObject<clsmethodResponse>(responseText);
+                responseText = methodResponse.Message;
             }
         }
-        return Wresponse;
+        return responseText;
     }
     /// <summary>
     /// Posts an already url-encoded form string to the search endpoint and binds the returned
-    /// vouchers to GridView1. A null searchStr skips the call, leaving Wresponse empty, so an empty
+    /// vouchers to GridView1. A null searchStr skips the call, leaving responseText empty, so an empty
     /// alert is shown.
     /// </summary>
     public void SearchCoupons(string searchStr)
@@ -227,8 +227,7 @@ public partial class GarriVia : System.Web.UI.Page
                 httpRequest.Headers["Password"] = "YOUR_PASSWORD";
                 using (var streamWriter = new StreamWriter(httpRequest.GetRequestStream()))
                 {
-                    var data = searchStr;
-                    streamWriter.Write(data);
+                    streamWriter.Write(searchStr);
                     streamWriter.Flush();
                     streamWriter.Close();
                 }
@@ -236,7 +235,7 @@ public partial class GarriVia : System.Web.UI.Page
                     var httpResponse = (HttpWebResponse)httpRequest.GetResponse();
                     using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                     {
-                        Wresponse = streamReader.ReadToEnd();
+                        responseText = streamReader.ReadToEnd();
 
                     }
                 }
@@ -250,33 +249,33 @@ public partial class GarriVia : System.Web.UI.Page
                 {
                     using (var streamReader = new StreamReader(resp.GetResponseStream()))
                     {
-                        Wresponse = streamReader.ReadToEnd();
+                        responseText = streamReader.ReadToEnd();
                     }
                 }
             }
             else
             {
-                Wresponse = e.Message;
+                responseText = e.Message;
             }
         }
         catch (Exception ex)
         {
-            Wresponse = ex.Message;
+            responseText = ex.Message;
         }
         finally
         {
             // A body containing "Success" is assumed to carry response_data with a VoucherDetail
             // list; if either is absent, the dereference throws from the finally block. Anything
             // else, including an error body or exception text, is shown to the user as an alert.
-            if (Wresponse.Contains("Success"))
+            if (responseText.Contains("Success"))
             {
-                RootObject m_profile = JsonConvert.DeserializeObject<RootObject>(Wresponse);
-                GridView1.DataSource = m_profile.response_data.VoucherDetail;
+                RootObject searchResult = JsonConvert.DeserializeObject<RootObject>(responseText);
+                GridView1.DataSource = searchResult.response_data.VoucherDetail;
                 GridView1.DataBind();
             }
             else
             {
-                Displaymsg(Wresponse);
+                Displaymsg(responseText);
             }
         }
     }
