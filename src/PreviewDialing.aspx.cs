@@ -668,8 +668,7 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                             }
                             if (comboValue.Contains("#")) {
                                 string[] parts = comboValue.Split('#');
-                                string condition = "";
-                                comboValue = parts[1].Replace("[Condition]", "N'" + condition + "'");
+                                comboValue = parts[1].Replace("[Condition]", "N''");
                             }
                             FunctionClassObj.BindDropDown(ref DropDownList1, comboValue);
                         } else {
@@ -784,8 +783,8 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
             string[] lines = javaScript.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             foreach (string line in lines) {
                 string[] parts = line.Split('#');
-                string comboValue = FunctionClassObj.ExecuteScalarString("SELECT Combo_Value FROM Process_Master WHERE Pid = '" + Session["Pid"].ToString() + "' AND Field_Name = '" + parts[0].ToString() + "'");
-                DropDownList1 = (DropDownList)PlaceHolder1.FindControl("Search_" + parts[0].ToString());
+                string comboValue = FunctionClassObj.ExecuteScalarString("SELECT Combo_Value FROM Process_Master WHERE Pid = '" + Session["Pid"].ToString() + "' AND Field_Name = '" + parts[0] + "'");
+                DropDownList1 = (DropDownList)PlaceHolder1.FindControl("Search_" + parts[0]);
                 if (!Convert.ToBoolean(byOtherDb)) {
                     string[] items = comboValue.Split(',');
                     while (DropDownList1.Items.Count > 0) {
@@ -805,7 +804,7 @@ public class PreviewDialing : global::MyDataPage, global::System.Web.SessionStat
                     DropDownList1.AppendDataBoundItems = true;
                     DropDownList1.Items.Add("--Select--");
                     DropDownList1.Items[0].Value = previousValue;
-                    string query = parts[1].ToString().Replace("[Condition]", "N'" + changedList.SelectedValue + "'").Replace("''", "'");
+                    string query = parts[1].Replace("[Condition]", "N'" + changedList.SelectedValue + "'").Replace("''", "'");
                     if (query.Contains("@@")) {
                         string pattern = "@@.*?.@@";
                         MatchCollection matches = Regex.Matches(query, pattern);
