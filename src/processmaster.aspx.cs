@@ -83,27 +83,27 @@ public partial class cp_ProcessCreation : MyDataPage, System.Web.SessionState.IR
     }
     protected void lnkUpDownsubMaster_Click(object sender, EventArgs e)
     {
-        LinkButton lb = (LinkButton)sender;
+        LinkButton linkButton = (LinkButton)sender;
         dtTemp = (DataTable)ViewState["Master_Table_Sub"];
         UpdateDtWithGridView(gvSubMaster, dtTemp);
         // CommandArgument carries the step's current Order_No, which is 1-based and matches its
         // row position because every add, insert and delete renumbers rows as i + 1.
-        int ser = FunctionClassObj.StringToInt(lb.CommandArgument.ToString());
-        if (lb.Text == "UP")
+        int orderNo = FunctionClassObj.StringToInt(linkButton.CommandArgument);
+        if (linkButton.Text == "UP")
         {
             // The first step has no step above it, and the check also keeps i - 1 from going below
             // zero.
-            if (ser <= 1)
+            if (orderNo <= 1)
                 return;
 
             for (int i = 0; i < dtTemp.Rows.Count; i++)
             {
-                if (FunctionClassObj.StringToInt(dtTemp.Rows[i]["Order_No"].ToString()) == ser)
+                if (FunctionClassObj.StringToInt(dtTemp.Rows[i]["Order_No"].ToString()) == orderNo)
                 {
                     // Swapping only the two Order_No values leaves row positions unchanged; the
                     // SortDataTable call below puts rows back in Order_No order.
-                    dtTemp.Rows[i]["Order_No"] = (ser - 1);
-                    dtTemp.Rows[i - 1]["Order_No"] = ser;
+                    dtTemp.Rows[i]["Order_No"] = orderNo - 1;
+                    dtTemp.Rows[i - 1]["Order_No"] = orderNo;
                     dtTemp.AcceptChanges();
                     break;
                 }
@@ -113,15 +113,15 @@ public partial class cp_ProcessCreation : MyDataPage, System.Web.SessionState.IR
         {
             // The last step has Order_No equal to Rows.Count, so it cannot move down, and i + 1
             // stays within range.
-            if (ser >= dtTemp.Rows.Count)
+            if (orderNo >= dtTemp.Rows.Count)
                 return;
 
             for (int i = 0; i < dtTemp.Rows.Count; i++)
             {
-                if (FunctionClassObj.StringToInt(dtTemp.Rows[i]["Order_No"].ToString()) == ser)
+                if (FunctionClassObj.StringToInt(dtTemp.Rows[i]["Order_No"].ToString()) == orderNo)
                 {
-                    dtTemp.Rows[i]["Order_No"] = (ser + 1);
-                    dtTemp.Rows[i + 1]["Order_No"] = ser;
+                    dtTemp.Rows[i]["Order_No"] = orderNo + 1;
+                    dtTemp.Rows[i + 1]["Order_No"] = orderNo;
                     dtTemp.AcceptChanges();
                     break;
                 }
