@@ -7,10 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Data.SqlClient;
-using System.Web;
-using System.Data;
-using System.Data.SqlClient;
-using System.Web.Security;
 using System.Net.Mail;
 public partial class CallTransfer : MyDataPage
 {
@@ -46,21 +42,21 @@ public partial class CallTransfer : MyDataPage
     {
         lblCampaignName.Text = FunctionClassObj.ExecuteScalarString("SELECT Campaign_Name FROM Campaign_Master WHERE Campaign_Id = " + FunctionClassObj.StringToInt(lblCampaignId.Text));
 
-        DataTable dtProces = FunctionClassObj.GetData("SELECT Process_Name,WaveFile_With_AgentName ,WaveFile_With_ProcessName,WaveFile_With_CampaignName FROM Process Where pid =" + Convert.ToString(Session["pid"]) + "");
+        DataTable dtProcess = FunctionClassObj.GetData("SELECT Process_Name,WaveFile_With_AgentName ,WaveFile_With_ProcessName,WaveFile_With_CampaignName FROM Process Where pid =" + Convert.ToString(Session["pid"]));
 
         sqlString = "SELECT TOP 1 * FROM Process_" + FunctionClassObj.StringToInt(lblprocessid.Text) + "_Master WHERE Master_Id = '" + Master_Id.Text.Replace("'", "''") + "'";
         dtProcessMaster_Act = FunctionClassObj.GetData(sqlString);
 
-        if (dtProces.Rows.Count > 0)
+        if (dtProcess.Rows.Count > 0)
         {
-            if (Convert.ToBoolean(dtProces.Rows[0]["WaveFile_With_AgentName"]) == true)
+            if (Convert.ToBoolean(dtProcess.Rows[0]["WaveFile_With_AgentName"]))
             {
                 lblUniqueId.Text += lblagentName.Text.Replace(" ", "-");
                 
             }
 
 
-            if (Convert.ToBoolean(dtProces.Rows[0]["WaveFile_With_ProcessName"]) == true)
+            if (Convert.ToBoolean(dtProcess.Rows[0]["WaveFile_With_ProcessName"]))
             {
                 if (lblUniqueId.Text != "")
                 {
@@ -72,7 +68,7 @@ public partial class CallTransfer : MyDataPage
                 }
             }
 
-            if (Convert.ToBoolean(dtProces.Rows[0]["WaveFile_With_CampaignName"]) == true)
+            if (Convert.ToBoolean(dtProcess.Rows[0]["WaveFile_With_CampaignName"]))
             {
                 if (lblUniqueId.Text != "")
                 {
