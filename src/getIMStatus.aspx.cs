@@ -7,7 +7,7 @@ using System.Web.Profile;
 using Newtonsoft.Json;
 public partial class JalraBex_getIMStatus : System.Web.UI.Page
 {
-    FunctionClass Fobj = new FunctionClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     /// <summary>
     /// Profile id passed to the status procedure.
     /// </summary>
@@ -17,6 +17,6 @@ public partial class JalraBex_getIMStatus : System.Web.UI.Page
     {
         // Writes JSON with no content-type or Response.End, so page markup may follow it in the
         // response.
-        Response.Write(JsonConvert.SerializeObject(Fobj.GetData("EXEC GETJALRABEXSTATUS " + PID)));
+        Response.Write(JsonConvert.SerializeObject(FunctionClassObj.GetData("EXEC GETJALRABEXSTATUS " + PID)));
     }
 }
