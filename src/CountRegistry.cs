@@ -8,7 +8,7 @@ using System.Collections.Generic;
 internal class CountRegistry
 {
   /// <summary>
-  /// Dark shades take 1 to 6 and bright ones 9 to 14, each in the order red, green, olive/yellow,
+  /// Dark shades take 1 to 6 and bright ones 9 to 14, each in the order red, green, yellow,
   /// blue, magenta, cyan. For example, Red is 9 and DarkRed is 1, eight apart.
   /// </summary>
   internal static Dictionary<string, int> KeyCountsX = new Dictionary<string, int>()
@@ -26,7 +26,7 @@ internal class CountRegistry
       2
     },
     {
-      "DarkOlive",
+      "DarkYellow",
       3
     },
     {
@@ -80,7 +80,7 @@ internal class CountRegistry
   };
   /// <summary>
   /// Blue and red trade places against KeyCountsX: DarkBlue is 1 and DarkRed is 4. DarkCyan is 3
-  /// and DarkOlive is 6.
+  /// and DarkYellow is 6.
   /// </summary>
   internal static Dictionary<string, int> KeyCountsY = new Dictionary<string, int>()
   {
@@ -109,7 +109,7 @@ internal class CountRegistry
       5
     },
     {
-      "DarkOlive",
+      "DarkYellow",
       6
     },
     {
@@ -167,7 +167,7 @@ internal class CountRegistry
       2
     },
     {
-      "DarkOlive",
+      "DarkYellow",
       3
     },
     {
@@ -220,7 +220,7 @@ internal class CountRegistry
     }
   };
   /// <summary>
-  /// Same as KeyCountsY except DarkOlive is 3 and DarkCyan is 6.
+  /// Same as KeyCountsY except DarkYellow is 3 and DarkCyan is 6.
   /// </summary>
   internal static Dictionary<string, int> KeyCountsD = new Dictionary<string, int>()
   {
@@ -237,7 +237,7 @@ internal class CountRegistry
       2
     },
     {
-      "DarkOlive",
+      "DarkYellow",
       3
     },
     {
