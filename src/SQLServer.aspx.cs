@@ -197,17 +197,12 @@ public partial class SQLServer : System.Web.UI.Page
 
                         phoneNo = SqlLiteral(Request.QueryString["PhoneNo"]);
                         
-                        fileId = "1";
                         SAN_Filename = "External Interface";
                         string name="External Interface";
 
                         Boolean insertORupdate = true;
-                        string field = "";
-                        string value = "";
-                       
-                        
-                        field = "Phone_No";
-                        value = phoneNo;
+                        string field = "Phone_No";
+                        string value = phoneNo;
 
                         string strFileName = DateTime.Now.ToString("yyyyddMM") + Group_Id + ".ei";
 
